@@ -16,6 +16,9 @@ static class Program
            and a normal launch cleans up after the last update. */
         if (SelroNix.Ui.Updates.HandleStartup(args) is { } applied) return applied;
 
+        // Where settings, rules and names are kept; every AppFolders path is built from it.
+        AppFolders.Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Forensic Offline");
+
         // Each switch counts only as the sole argument, and its method's result becomes the
         // process exit code.
         if (args.Length == 1 && args[0] == "--installed") return InstallReport.Installed();
@@ -25,9 +28,8 @@ static class Program
         /* Command-line use runs without opening the window. */
         if (Cli.Handles(args)) return Cli.Run(args);
 
-        // DPI mode and visual styles must be set before any window is created, so they come ahead
-        // of the form below.
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        // Visual styles must be set before any window is created, so they come ahead of the form
+        // below. (.NET Framework takes its DPI mode from the app manifest, not from code.)
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 

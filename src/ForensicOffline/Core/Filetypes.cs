@@ -109,7 +109,7 @@ public static class FileTypes
         // Entries are trimmed and empty ones dropped, so "pdf, office,," yields {pdf, office}. An
         // empty string yields an empty set, which selects no optional group rather than all of
         // them.
-        foreach (string raw in list.Split(',', System.StringSplitOptions.TrimEntries | System.StringSplitOptions.RemoveEmptyEntries))
+        foreach (string raw in list.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0))
         {
             string t = raw.ToLowerInvariant();
             if (t == "all")

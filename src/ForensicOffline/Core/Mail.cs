@@ -23,46 +23,46 @@ public static partial class Mail
     /// A header line starts with 1 to 76 printable ASCII characters other than space and colon,
     /// followed by a colon. 'Subject:' matches, while ' folded' and 'From x:' do not.
     /// </summary>
-    [GeneratedRegex("\\A[!-9;-~]{1,76}:", RegexOptions.CultureInvariant)]
-    private static partial Regex HeaderName();
+    private static readonly Regex HeaderNameRx = new("\\A[!-9;-~]{1,76}:", RegexOptions.CultureInvariant);
+    private static Regex HeaderName() => HeaderNameRx;
 
     /// <summary>
     /// The groups are charset, encoding letter and encoded text. Text holding a space or a question
     /// mark does not form an encoded word, so '=?UTF-8?Q?a b?=' stays as written.
     /// </summary>
-    [GeneratedRegex(@"=\?([^?\s]+)\?([BbQq])\?([^?\s]*)\?=", RegexOptions.CultureInvariant)]
-    private static partial Regex EncodedWord();
+    private static readonly Regex EncodedWordRx = new(@"=\?([^?\s]+)\?([BbQq])\?([^?\s]*)\?=", RegexOptions.CultureInvariant);
+    private static Regex EncodedWord() => EncodedWordRx;
 
     /// <summary>
     /// Matches only the whitespace between the end of one encoded word and the start of the next.
     /// DecodeWords deletes it so that adjacent words join without a gap.
     /// </summary>
-    [GeneratedRegex(@"(?<=\?=)\s+(?==\?)", RegexOptions.CultureInvariant)]
-    private static partial Regex BetweenWords();
+    private static readonly Regex BetweenWordsRx = new(@"(?<=\?=)\s+(?==\?)", RegexOptions.CultureInvariant);
+    private static Regex BetweenWords() => BetweenWordsRx;
 
     /// <summary>
     /// Removes whole script, style and head elements together with their contents, which Tag alone
     /// would leave behind as text. The backreference makes each element close only on its own name.
     /// </summary>
-    [GeneratedRegex("<(script|style|head)\\b.*?</\\1\\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant)]
-    private static partial Regex ScriptStyle();
+    private static readonly Regex ScriptStyleRx = new("<(script|style|head)\\b.*?</\\1\\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
+    private static Regex ScriptStyle() => ScriptStyleRx;
 
-    [GeneratedRegex("<\\s*(br|/p|/div|/tr|/li|/h\\d|/table)\\b[^>]*>", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex BlockTag();
+    private static readonly Regex BlockTagRx = new("<\\s*(br|/p|/div|/tr|/li|/h\\d|/table)\\b[^>]*>", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static Regex BlockTag() => BlockTagRx;
 
     /// <summary>
     /// The 4000-character cap stops a '&lt;' that has no '&gt;' within that distance from matching
     /// at all.
     /// </summary>
-    [GeneratedRegex("<[^>]{0,4000}>", RegexOptions.CultureInvariant)]
-    private static partial Regex Tag();
+    private static readonly Regex TagRx = new("<[^>]{0,4000}>", RegexOptions.CultureInvariant);
+    private static Regex Tag() => TagRx;
 
     /// <summary>
     /// Captures the first href or src value in a tag, quoted or not, and stops at a quote,
     /// whitespace or '&gt;'.
     /// </summary>
-    [GeneratedRegex("\\b(?:href|src)\\s*=\\s*[\"']?([^\"'\\s>]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex Href();
+    private static readonly Regex HrefRx = new("\\b(?:href|src)\\s*=\\s*[\"']?([^\"'\\s>]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static Regex Href() => HrefRx;
 
     static Mail()
     {

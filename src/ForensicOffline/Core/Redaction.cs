@@ -84,6 +84,45 @@ public static class Redaction {
         }
     }
 
+    /// <summary>Writes a masked copy of each evidence file that has findings into outdir\redacted, checks
+    /// each copy by scanning it again, and lists every file's outcome in redaction.csv.</summary>
+    public static List<Result> Run(string outdir, IEnumerable<string> files, IReadOnlyList<Finding> findings,
+                                   ScanOptions opts, Rules rules) {
+        string dir = Path.Combine(outdir, Folder);
+        Directory.CreateDirectory(dir);
+        var results = new List<Result>();
+        foreach (string src in files) {
+            var values = findings.Where(f => f.File == src && f.Source != "carved").Select(f => f.Value)
+                                 .Distinct(StringComparer.Ordinal).ToList();
+            if (values.Count == 0) { results.Add(new Result(src, null, "no values found", 0, 0)); continue; }
+            if (Unsupported(src) is { } why) { results.Add(new Result(src, null, why, 0, values.Count)); continue; }
+            string copy = Path.Combine(dir, Path.GetFileName(src));
+            for (int n = 2; File.Exists(copy); n++)
+                copy = Path.Combine(dir, Path.GetFileNameWithoutExtension(src) + "_" + n + Path.GetExtension(src));
+            try {
+                var r = new Replacer(values, opts.Mask);
+                string ext = Path.GetExtension(src);
+                byte[] head = new byte[16];
+                using (var fs = Scanner.OpenEvidence(src)) fs.ReadAtLeast(head, 16, false);
+                int replaced = head.AsSpan().SequenceEqual(SqlitePages.Magic) ? RedactSqlite(src, copy, r)
+                    : FileTypes.WordExt.Contains(ext) || FileTypes.ExcelExt.Contains(ext) || FileTypes.PowerPointExt.Contains(ext)
+                      || FileTypes.OpenDocExt.Contains(ext) || ext.Equals(".zip", StringComparison.OrdinalIgnoreCase) ? RedactZip(src, copy, r)
+                    : RedactText(src, copy, r, ext);
+                var check = new Scanner(new ScanOptions { Reveal = true, NoCarve = true, Names = opts.Names }, rules);
+                check.ScanFile(copy, src);
+                var left = new HashSet<string>(values, StringComparer.Ordinal);
+                int still = check.Findings.Select(f => f.Value).Concat(check.Unlisted.Values.Select(u => u.Value))
+                                 .Distinct(StringComparer.Ordinal).Count(left.Contains);
+                results.Add(new Result(src, copy, still > 0 ? "copy still holds values" : "redacted", replaced, still));
+            } catch (Exception ex) when (ex is IOException or InvalidDataException or SqliteException or UnauthorizedAccessException) {
+                if (File.Exists(copy)) File.Delete(copy);
+                results.Add(new Result(src, null, "not redacted: " + ex.Message, 0, values.Count));
+            }
+        }
+        WriteList(Path.Combine(outdir, ListFile), results);
+        return results;
+    }
+
     // File types that aren't redacted: name them so the user knows to redact
     // them by other means.
     private static string? Unsupported(string path) {

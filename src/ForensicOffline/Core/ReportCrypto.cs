@@ -101,7 +101,7 @@ public static partial class ReportCrypto
         byte[] nonce = RandomNumberGenerator.GetBytes(12);
         // The UTF-8 bytes of the password match what TextEncoder produces in the page script, so
         // both sides derive the same key.
-        byte[] key = Rfc2898DeriveBytes.Pbkdf2(System.Text.Encoding.UTF8.GetBytes(password), salt, HtmlIterations, HashAlgorithmName.SHA256, KeyLen);
+        byte[] key = new Rfc2898DeriveBytes(System.Text.Encoding.UTF8.GetBytes(password), salt, HtmlIterations, HashAlgorithmName.SHA256).GetBytes(KeyLen);
         var cipher = new byte[packed.Length];
         var tag = new byte[16];
         // A 16-byte tag is what WebCrypto's AES-GCM decrypt expects by default in the page script.
@@ -144,7 +144,7 @@ public static partial class ReportCrypto
         byte[] data = Convert.FromBase64String(Field("DATA"));
         // This is the same derivation as EncryptHtml. A different password yields a different key,
         // which shows up only as a tag mismatch during Decrypt.
-        byte[] key = Rfc2898DeriveBytes.Pbkdf2(System.Text.Encoding.UTF8.GetBytes(password), salt, HtmlIterations, HashAlgorithmName.SHA256, KeyLen);
+        byte[] key = new Rfc2898DeriveBytes(System.Text.Encoding.UTF8.GetBytes(password), salt, HtmlIterations, HashAlgorithmName.SHA256).GetBytes(KeyLen);
 
         // A 5,016-byte DATA gives 5,000 plain bytes, the last 16 being the tag; DATA shorter than
         // 16 bytes makes the length negative and the allocation throws.
@@ -229,7 +229,7 @@ catch(err){go.disabled=false;go.textContent='Open report';msg.textContent='That 
     {
         // Derives 66 bytes in one pass: 32 for the AES key, 32 for the HMAC-SHA1 key and 2 for the
         // password verifier stored ahead of the ciphertext.
-        byte[] derived = Rfc2898DeriveBytes.Pbkdf2(System.Text.Encoding.UTF8.GetBytes(password), salt, ZipIterations, HashAlgorithmName.SHA1, 66);
+        byte[] derived = new Rfc2898DeriveBytes(System.Text.Encoding.UTF8.GetBytes(password), salt, ZipIterations, HashAlgorithmName.SHA1).GetBytes(66);
         return (derived[..KeyLen], derived[KeyLen..64], derived[64..]);
     }
 
@@ -300,6 +300,14 @@ catch(err){go.disabled=false;go.textContent='Open report';msg.textContent='That 
             fs.Dispose();
             throw;
         }
+    }
+
+    /// <summary>True when the archive exists and holds the entry.</summary>
+    private static bool HasEntry(string zipPath, string name)
+    {
+        if (!File.Exists(zipPath)) return false;
+        using var fs = new FileStream(zipPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        return FindEntry(fs, name) is not null;
     }
 
     /// <summary>Look up an entry in the central directory: its local header offset, its stored size
@@ -379,6 +387,7 @@ catch(err){go.disabled=false;go.textContent='Open report';msg.textContent='That 
         public Ctr(byte[] key)
         {
             _aes.Key = key;
+            _aes.Mode = CipherMode.ECB; _aes.Padding = PaddingMode.None;
         }
 
         /// <summary>
@@ -411,7 +420,7 @@ catch(err){go.disabled=false;go.textContent='Open report';msg.textContent='That 
             }
             // Encrypting the counter blocks with ECB and no padding yields the CTR keystream, one
             // 16-byte block per counter.
-            _stream = _aes.EncryptEcb(counters, PaddingMode.None);
+            _stream = _aes.CreateEncryptor().TransformFinalBlock(counters, 0, counters.Length);
             _pos = 0;
         }
 
@@ -611,7 +620,7 @@ catch(err){go.disabled=false;go.textContent='Open report';msg.textContent='That 
         public override void Write(byte[] buffer, int offset, int count) =>
             Write(buffer.AsSpan(offset, count));
 
-        public override void Write(ReadOnlySpan<byte> buffer)
+        public void Write(ReadOnlySpan<byte> buffer)
         {
             // The data is copied because the input span is read-only and Transform works in place,
             // which also leaves the caller's buffer unchanged.
@@ -687,7 +696,7 @@ catch(err){go.disabled=false;go.textContent='Open report';msg.textContent='That 
             _plain += count;
         }
 
-        public override void Write(ReadOnlySpan<byte> buffer)
+        public void Write(ReadOnlySpan<byte> buffer)
         {
             _deflate.Write(buffer);
             _plain += buffer.Length;
@@ -743,7 +752,7 @@ catch(err){go.disabled=false;go.textContent='Open report';msg.textContent='That 
         public override int Read(byte[] buffer, int offset, int count) =>
             Read(buffer.AsSpan(offset, count));
 
-        public override int Read(Span<byte> buffer)
+        public int Read(Span<byte> buffer)
         {
             int read = _inflate.Read(buffer);
             // Inflation can end without consuming the last ciphertext bytes, so at the end Verify
@@ -818,7 +827,7 @@ catch(err){go.disabled=false;go.textContent='Open report';msg.textContent='That 
             while (Read(sink) > 0) { }
         }
 
-        public override int Read(Span<byte> buffer)
+        public int Read(Span<byte> buffer)
         {
             if (_left == 0)
             {
@@ -841,7 +850,7 @@ catch(err){go.disabled=false;go.textContent='Open report';msg.textContent='That 
             if (read == 0) throw new EndOfStreamException();
             // The chunk is hashed before decryption because Transform overwrites the ciphertext in
             // place.
-            _hmac.AppendData(buffer[..read]);
+            _hmac.AppendData(buffer[..read].ToArray());
             _ctr.Transform(buffer[..read]);
             _left -= read;
             return read;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Formats.Tar;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
@@ -12,6 +11,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 using Microsoft.Data.Sqlite;
+using SharpCompress.Common.Tar;
+using SharpCompress.Readers;
+using SharpCompress.Readers.Tar;
 
 namespace ForensicOffline.Core;
 
@@ -302,8 +304,8 @@ public sealed class Scanner
                 if (other.Length < 3)
                     continue;
                 string masked = TextTools.Mask(other, _opts.Mask);
-                before = before.Replace(other, masked, StringComparison.Ordinal);
-                after = after.Replace(other, masked, StringComparison.Ordinal);
+                before = before.Replace(other, masked);
+                after = after.Replace(other, masked);
             }
             before = TextTools.GenericMask(before, _opts.Mask);
             after = TextTools.GenericMask(after, _opts.Mask);
@@ -1622,21 +1624,20 @@ public sealed class Scanner
     private string ScanTarStream(Stream s)
     {
         var tally = new MemberTally();
-        using var reader = new TarReader(s, true);
-        TarEntry entry;
-        while ((entry = reader.GetNextEntry(false)) != null)
+        using var reader = TarReader.Open(s, new ReaderOptions { LeaveStreamOpen = true });
+        while (reader.MoveToNextEntry())
         {
+            TarEntry entry = reader.Entry;
             _cancel.ThrowIfCancellationRequested();
-            if (entry.EntryType is not (TarEntryType.V7RegularFile or TarEntryType.RegularFile or TarEntryType.ContiguousFile))
+            if (entry.IsDirectory || !string.IsNullOrEmpty(entry.LinkTarget))
                 continue;
-            if (!MemberWanted(entry.Name))
+            if (!MemberWanted(entry.Key))
             {
                 tally.OtherTypes++;
                 continue;
             }
-            Stream data = entry.DataStream;
-            if (data != null)
-                Member(tally, entry.Name, entry.Name, () => new NonClosing(data), entry.Length);
+            using Stream data = reader.OpenEntryStream();
+            Member(tally, entry.Key, entry.Key, () => new NonClosing(data), entry.Size);
         }
         return tally.Describe("files");
     }

@@ -106,7 +106,7 @@ public static class TextTools
     /// A per-session random key is used because an unkeyed hash of a short value
     /// (phone, email) could be reversed by brute force.</summary>
     public static string ValueHash(string value, byte[] key)
-        => Convert.ToHexStringLower(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(value))).Substring(0, 16);
+        => Convert.ToHexStringLower(new HMACSHA256(key).ComputeHash(Encoding.UTF8.GetBytes(value))).Substring(0, 16);
 
     /// <summary>Fresh random key for one hashing session.</summary>
     public static byte[] NewValueHashKey() => RandomNumberGenerator.GetBytes(32);

@@ -7,6 +7,7 @@
  * not by its Windows error code.
  */
 using System.Security.Cryptography;
+using System.Text.Json.Serialization;
 
 namespace ForensicOffline.Core;
 
@@ -124,4 +125,153 @@ public sealed class EvidenceLockedException : IOException
         int code = ex.HResult & 0xFFFF;
         return code is 32 or 33;   // ERROR_SHARING_VIOLATION, ERROR_LOCK_VIOLATION
     }
+}
+
+/// <summary>Case details typed by the examiner; shown on every report and in the folder name.</summary>
+public sealed class CaseInfo
+{
+    public string Number { get; set; } = "";
+    public string Examiner { get; set; } = "";
+    public string Description { get; set; } = "";
+
+    /// <summary>"Case 12/2024 · examiner J Smith · laptop HDD", leaving out empty parts.</summary>
+    public string Describe() => string.Join(" · ", new[]
+        { Number.Length > 0 ? "Case " + Number : "", Examiner.Length > 0 ? "examiner " + Examiner : "", Description }
+        .Where(p => p.Length > 0));
+}
+
+/// <summary>One progress line of a running scan.</summary>
+public sealed class ScanProgress
+{
+    public required string Message { get; init; }
+    public int Done { get; init; }
+    public int Total { get; init; }
+}
+
+/// <summary>One distinct value across the scan; the JSON names are those the report page script reads.</summary>
+public sealed class UniqueValue
+{
+    [JsonPropertyName("detector")] public string Detector { get; set; } = "";
+    [JsonPropertyName("label")] public string Label { get; set; } = "";
+    [JsonPropertyName("category")] public string Category { get; set; } = "";
+    [JsonPropertyName("severity")] public int Severity { get; set; }
+    [JsonPropertyName("value")] public string Value { get; set; } = "";
+    [JsonPropertyName("hash")] public string Hash { get; set; } = "";
+    [JsonPropertyName("note")] public string Note { get; set; } = "";
+    [JsonPropertyName("count")] public int Count { get; set; }
+    [JsonPropertyName("files")] public List<string> Files { get; set; } = new();
+    [JsonPropertyName("sources")] public List<string> Sources { get; set; } = new();
+    [JsonPropertyName("locations")] public List<string> Locations { get; set; } = new();
+    [JsonPropertyName("with_secret")] public int WithSecret { get; set; }
+    [JsonPropertyName("secret_types")] public List<string> SecretTypes { get; set; } = new();
+    [JsonPropertyName("secret_example")] public string SecretExample { get; set; } = "";
+}
+
+/// <summary>summary.json: the totals of one scan, read back by the executive report and compare.</summary>
+public sealed class Summary
+{
+    public string Tool { get; set; } = "";
+    public string Generated { get; set; } = "";
+    public bool ValuesMasked { get; set; }
+    public int? MaskShowFirst { get; set; }
+    public int? MaskShowLast { get; set; }
+    public bool UsernamesShown { get; set; }
+    public bool Encrypted { get; set; }
+    public bool Cancelled { get; set; }
+    public int TotalFindings { get; set; }
+    public int? ListedFindings { get; set; }
+    public int UniqueValues { get; set; }
+    public bool Truncated { get; set; }
+    public Dictionary<string, int> ByCategory { get; set; } = new();
+    public List<DetectorCount> ByDetector { get; set; } = new();
+    public List<FileSummary> Files { get; set; } = new();
+    public PersonSummary? Person { get; set; }
+    public ImpactSummary? Impact { get; set; }
+    public string? CompareKeyId { get; set; }
+
+    [JsonIgnore] public int Listed => ListedFindings ?? TotalFindings;
+    [JsonIgnore] public int NotListed => TotalFindings - Listed;
+    [JsonIgnore] public MaskSettings Mask => new(MaskShowFirst ?? MaskSettings.Default.First, MaskShowLast ?? MaskSettings.Default.Last);
+}
+
+public sealed class DetectorCount
+{
+    public string Detector { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string Category { get; set; } = "";
+    public string Severity { get; set; } = "";
+    public int Count { get; set; }
+}
+
+public sealed class CategoryStats
+{
+    public int Findings { get; set; }
+    public int Unique { get; set; }
+    public int High { get; set; }
+    public int Carved { get; set; }
+    public int RiskScore { get; set; }
+}
+
+/// <summary>One evidence file as hashed and read (manifest.json).</summary>
+public class EvidenceFile
+{
+    public string Path { get; set; } = "";
+    public long SizeBytes { get; set; }
+    public string Md5 { get; set; } = "";
+    public string Sha256 { get; set; } = "";
+    public string Modified { get; set; } = "";
+    public string Type { get; set; } = "";
+    public string Detail { get; set; } = "";
+    public double Seconds { get; set; }
+    public bool HashVerifiedAfterScan { get; set; }
+}
+
+/// <summary>One evidence file's figures in summary.json.</summary>
+public sealed class FileSummary : EvidenceFile
+{
+    public int Findings { get; set; }
+    public int FindingsNotListed { get; set; }
+    public int UniqueValues { get; set; }
+    public int High { get; set; }
+    public int Carved { get; set; }
+    public int RiskScore { get; set; }
+    public string Risk { get; set; } = "";
+    public Dictionary<string, int> ByCategory { get; set; } = new();
+    public Dictionary<string, CategoryStats> CategoryStats { get; set; } = new();
+}
+
+/// <summary>manifest.json: who scanned what, when, and with which options.</summary>
+public sealed class Manifest
+{
+    public string Tool { get; set; } = "";
+    public CaseInfo? Case { get; set; }
+    public string ScanStarted { get; set; } = "";
+    public string ScanFinished { get; set; } = "";
+    public string ExaminerHost { get; set; } = "";
+    public string ExaminerUser { get; set; } = "";
+    public bool Cancelled { get; set; }
+    public List<string> Options { get; set; } = new();
+    public List<string> Warnings { get; set; } = new();
+    public List<EvidenceFile> Evidence { get; set; } = new();
+}
+
+/// <summary>One line of unlisted_values.jsonl.</summary>
+public sealed class UnlistedLine
+{
+    public string File { get; set; } = "";
+    public string Detector { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string Category { get; set; } = "";
+    public string Severity { get; set; } = "";
+    public string Value { get; set; } = "";
+    public string ValueHash { get; set; } = "";
+    public string? CompareHash { get; set; }
+    public string Note { get; set; } = "";
+    public int Count { get; set; }
+    public int Carved { get; set; }
+    public List<string> Sources { get; set; } = new();
+    public List<string> Locations { get; set; } = new();
+    public int WithSecret { get; set; }
+    public List<string> SecretTypes { get; set; } = new();
+    public string SecretExample { get; set; } = "";
 }

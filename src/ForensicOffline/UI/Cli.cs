@@ -83,6 +83,7 @@ internal static class Cli
             Is(args[0], "--scan") ||
             Is(args[0], "--init-config") ||
             Is(args[0], "--self-test") ||
+            Is(args[0], "--compare") ||
             Is(args[0], "--help") || Is(args[0], "-h") || Is(args[0], "/?"));
 
     private static bool Is(string a, string b) => a.Equals(b, StringComparison.OrdinalIgnoreCase);
@@ -238,7 +239,7 @@ internal static class Cli
                         // empty ones dropped and the rest upper-cased. The names are not checked
                         // against known categories here.
                         options.Categories = new HashSet<string>(
-                            Next().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                            Next().Split(',').Select(c => c.Trim()).Where(c => c.Length > 0)
                                   .Select(c => c.ToUpperInvariant()));
                         break;
                     case "--no-recurse":

@@ -8,6 +8,7 @@
  */
 namespace SelroNix.Ui;
 
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 

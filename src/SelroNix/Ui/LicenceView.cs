@@ -98,7 +98,7 @@ internal sealed class LicenceView : PageView
         // ── The verdict ─────────────────────────────────────────────────
         _state = new InfoBar { Message = "Checking…" };
 
-        _register = new FluentButton("Register this copy", FluentButtonKind.Primary) { AutoSize = true };
+        _register = new FluentButton("Register this copy", FluentButtonKind.Accent) { AutoSize = true };
         // ShowState runs right after registering so the registration row and the trial text are
         // re-evaluated at once.
         _register.Click += delegate { _updates.AskToRegister(); ShowState(); };
@@ -140,7 +140,7 @@ internal sealed class LicenceView : PageView
             }
 
             Row("This PC", backend.MachineName);
-            var copy = new FluentButton("Copy", FluentButtonKind.Text) { AutoSize = true };
+            var copy = new FluentButton("Copy", FluentButtonKind.Subtle) { AutoSize = true };
             copy.Click += delegate
             {
                 // Any exception from the clipboard is swallowed, and then the button keeps its
@@ -153,7 +153,7 @@ internal sealed class LicenceView : PageView
             // because the button needs a path.
             if (!string.IsNullOrWhiteSpace(backend.LicenceFolder))
             {
-                var o = new FluentButton("Open…", FluentButtonKind.Text) { AutoSize = true };
+                var o = new FluentButton("Open…", FluentButtonKind.Subtle) { AutoSize = true };
                 o.Click += delegate
                 {
                     // The folder is created first so Explorer can open it even before any licence
@@ -201,7 +201,7 @@ internal sealed class LicenceView : PageView
                 return ((info.Source == LicenceSource.Online ? x : "") + Words(info), info.Allowed ? InfoKind.Success : InfoKind.Error);
             });
         };
-        _deactivate = new FluentButton("Deactivate on this PC", FluentButtonKind.Danger) { AutoSize = true };
+        _deactivate = new FluentButton("Deactivate on this PC", FluentButtonKind.Standard) { AutoSize = true };
         _deactivate.Click += async delegate
         {
             // Cancelling returns before Run, so nothing is marked busy or changed.
@@ -240,12 +240,12 @@ internal sealed class LicenceView : PageView
         foreach (var plan in backend.Plans)
         {
             // Accent plans get the accent style and all others the secondary style.
-            var button = new FluentButton(plan.Label, plan.Accent ? FluentButtonKind.Accent : FluentButtonKind.Secondary)
+            var button = new FluentButton(plan.Label, plan.Accent ? FluentButtonKind.Accent : FluentButtonKind.Standard)
             { AutoSize = true };
             button.Click += delegate { AppUpdates.Open(plan.Url); };
             plans.Controls.Add(button);
         }
-        var buy = new FluentButton("Buy a licence…", FluentButtonKind.Secondary) { AutoSize = true };
+        var buy = new FluentButton("Buy a licence…", FluentButtonKind.Standard) { AutoSize = true };
         buy.Click += delegate { AppUpdates.Open(backend.BuyUrl); };
         plans.Controls.Add(buy);
         var full = new LinkLabel { Text = "Compare plans and buy a licence", AutoSize = true, Margin = new Padding(0, 12, 0, 0), Dock = DockStyle.Top };

@@ -3,7 +3,7 @@
  * skip through Updates.Skip, or start the install or open the purchase page depending on whether
  * the licence is in date. Installing runs in UpdateNow: it downloads with progress fed into the
  * bar and status label, checks the signature against the running executable, applies the file,
- * restarts only when the apply reports Staged, and then exits the app. An exception anywhere in
+ * restarts only when the apply reports Swapped, and then exits the app. An exception anywhere in
  * that sequence re-enables the buttons and close box and shows the error in red, so the dialog
  * stays open for another try. Links open through the shell, and failures are ignored.
  */
@@ -165,9 +165,9 @@ internal sealed class UpdateDialog : System.Windows.Forms.Form
             // the catch below.
             Updates.CheckSignature(file, exe);
             _status.Text = "Installing...";
-            // A restart is attempted only for a Staged result; any other result goes straight to
+            // A restart is attempted only for a Swapped result; any other result goes straight to
             // exiting.
-            if (Updates.Apply(_release, file, exe) == Updates.ApplyResult.Staged)
+            if (Updates.Apply(_release, file, exe) == UpdateApplied.Swapped)
             {
                 try
                 {

@@ -447,8 +447,8 @@ public static class Updates
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         // FileMode.Create truncates any .partial left by an earlier attempt, so a stale tail is
         // never kept.
-        await using (var source = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false))
-        await using (var file = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, true))
+        using (var source = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false))
+        using (var file = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, true))
         {
             var buffer = new byte[64 * 1024];
             long done = 0;
@@ -491,7 +491,7 @@ public static class Updates
     /// </summary>
     public static async Task<string> Sha256Async(string path, CancellationToken cancel = default)
     {
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, true);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, true);
         var hash = await SHA256.HashDataAsync(stream, cancel).ConfigureAwait(false);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
@@ -733,11 +733,11 @@ public static class Updates
             };
             // Zero is the only result treated as trusted; any error code, including the one for an
             // unsigned file, gives false.
-            var result = WinVerifyTrust(nint.Zero, GenericVerifyV2, ref data);
+            var result = WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data);
             // The close call releases the state data the verify call allocated; its result is
             // ignored.
             data.dwStateAction = 2;          /* WTD_STATEACTION_CLOSE */
-            WinVerifyTrust(nint.Zero, GenericVerifyV2, ref data);
+            WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data);
             return result == 0;
         }
         catch (System.ComponentModel.Win32Exception)
