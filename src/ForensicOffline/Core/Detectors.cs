@@ -163,7 +163,7 @@ public static class Detectors
     private static string? Card(string? value, string text, int start, int end)
     {
         string d = new((value ?? "").Where(char.IsAsciiDigit).ToArray());
-        if (d.Length is < 13 or > 19 || d.Distinct().Count() < 3 || !Luhn(d)) return null;
+        if (d.Length is < 13 or > 19 || !Luhn(d)) return null;
         return d[0] is '3' or '4' or '5' or '6' or '2' ? "" : null;
     }
 
