@@ -57,7 +57,7 @@ public sealed class PersonQuery
     public List<PersonTerm> Terms { get; } = new();
 
     /// <summary>Lines we could not use (and why) - so the person never thinks the tool accepted a query it did not.</summary>
-    public List<(string Line, string Reason)> Rejected { get; } = new();
+    public List<(string Text, string Reason)> Rejected { get; } = new();
 
     /// <summary>
     /// Splitting on '\n' alone leaves a trailing '\r' on Windows line endings; the Trim in Parse

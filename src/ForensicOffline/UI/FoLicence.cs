@@ -26,7 +26,7 @@ internal sealed class FoLicence
     public const string AppCode = "FOF";
     public const string Vendor = "SelroNix";
 
-    public const string ServerUrl = "https://activate.vendor.example:5443";
+    public static readonly string ServerUrl = Environment.GetEnvironmentVariable("FO_LICENCE_SERVER") ?? "https://activate.vendor.example:5443";
 
     /// <summary>The ForensicOffline marketing page.</summary>
     public const string PageUrl = "https://vendor.example/software/forensicoffline.html";

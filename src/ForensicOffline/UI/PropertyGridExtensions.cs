@@ -19,3 +19,8 @@ internal static class PropertyGridExtensions
         }
     }
 }
+
+internal static class ControlCollectionExtensions
+{
+    public static void AddRange(this Control.ControlCollection controls, params Control[] items) => controls.AddRange(items);
+}

@@ -25,7 +25,7 @@ internal static class Theme
         Margin = new Padding(0, 0, 0, 8),
     };
 
-    public static Label Text(string text, bool secondary = true, float size = 9.75f) => new()
+    public static Label Text(string text, bool secondary = true, float size = 9.75f, bool multi = false) => new()
     {
         Text = text,
         AutoSize = true,
@@ -35,8 +35,8 @@ internal static class Theme
         Margin = new Padding(0, 0, 0, 6),
     };
 
-    public static FluentButton Button(string text, string? glyph = null, FluentButtonKind kind = FluentButtonKind.Standard)
-        => new(kind) { Text = text, Glyph = glyph, Margin = new Padding(0, 0, 6, 0) };
+    public static FluentButton Button(string text, string? glyph = null, FluentButtonKind style = FluentButtonKind.Standard)
+        => new(style) { Text = text, Glyph = glyph, Margin = new Padding(0, 0, 6, 0) };
 
     public static class Icons
     {
