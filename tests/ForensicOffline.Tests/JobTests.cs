@@ -1,0 +1,74 @@
+using ForensicOffline.Core;
+using ForensicOffline.UI;
+using Xunit;
+
+namespace ForensicOffline.Tests;
+
+/// <summary>The command-line jobs and the scan they rest on, through Cli and Core as the program joins them.</summary>
+public class JobTests
+{
+    private static string NewFolder()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "fo-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        AppFolders.Root = Path.Combine(dir, "app");
+        return dir;
+    }
+
+    private static ScanResult Scan(string evidence, string output) =>
+        ScanJob.Run(ScanJob.CollectInputs([evidence], true, [], null, false), new ScanOptions { CompareKey = new byte[32] },
+            new Rules(), output, [], new Progress<ScanProgress>(), CancellationToken.None);
+
+    [Fact]
+    public void HelpAndBadArguments()
+    {
+        NewFolder();
+        Assert.Equal(0, Cli.Run(["--help"]));
+        Assert.Equal(2, Cli.Run(["--scan", ".", "--mask-first", "x"]));
+    }
+
+    [Fact]
+    public void InitConfigWritesRulesThatLoad()
+    {
+        string file = Path.Combine(NewFolder(), "rules.json");
+        Assert.Equal(0, Cli.Run(["--init-config", file]));
+        Assert.NotEmpty(Rules.Load(file).InternalDomains);
+    }
+
+    [Fact]
+    public void SelfTestPasses()
+    {
+        NewFolder();
+        Assert.Equal(0, Cli.Run(["--self-test"]));
+    }
+
+    [Fact]
+    public void UnlicensedScanIsLocked()
+    {
+        string dir = NewFolder();
+        File.WriteAllText(Path.Combine(dir, "a.log"), "login john@example.com");
+        Assert.Equal(4, Cli.Run(["--scan", dir, "-o", Path.Combine(dir, "out")]));
+        Assert.False(Directory.Exists(Path.Combine(dir, "out")));
+    }
+
+    [Fact]
+    public void ScanWritesReportsAndCompareFindsWhatIsGone()
+    {
+        string dir = NewFolder(), evidence = Path.Combine(dir, "ev");
+        Directory.CreateDirectory(evidence);
+        File.WriteAllText(Path.Combine(evidence, "a.log"), "login john.smith@example.com from 10.20.30.40");
+        File.WriteAllText(Path.Combine(evidence, "b.log"), "contact mary.jones@example.org");
+        var first = Scan(evidence, Path.Combine(dir, "old"));
+        Assert.True(File.Exists(Path.Combine(first.OutputFolder, "report.html")));
+        Assert.True(File.Exists(Path.Combine(first.OutputFolder, "executive_report.html")));
+        Assert.Contains(first.Findings, f => f.Detector == "EMAIL");
+        File.Delete(Path.Combine(evidence, "b.log"));
+        Scan(evidence, Path.Combine(dir, "new"));
+        Assert.Equal(0, Cli.Run(["--compare", Path.Combine(dir, "old"), Path.Combine(dir, "new")]));
+        Assert.True(File.Exists(Path.Combine(dir, "new", "compare_report.html")));
+        var result = ScanCompare.Run(Path.Combine(dir, "old"), null, Path.Combine(dir, "new"), null);
+        Assert.NotEmpty(result.Gone);
+        Assert.Empty(result.New);
+        Assert.Equal(2, Cli.Run(["--compare", evidence, Path.Combine(dir, "new")]));
+    }
+}
