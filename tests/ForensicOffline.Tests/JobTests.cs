@@ -72,3 +72,25 @@ public class JobTests
         Assert.Equal(2, Cli.Run(["--compare", evidence, Path.Combine(dir, "new")]));
     }
 }
+
+/// <summary>The licence client against the always-refusing stand-in server.</summary>
+public class LicenceTests
+{
+    [Fact]
+    public async Task ActivationIsRefusedAndNothingIsCached()
+    {
+        var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", "../../../../../stubs/licence_server.py 5081") { UseShellExecute = false });
+        try
+        {
+            string cache = Path.Combine(Path.GetTempPath(), "fo-lic-" + Guid.NewGuid().ToString("N"));
+            using var client = new ForensicOffline.Licensing.SelroNixLicensingClient("http://localhost:5081", "FOF", "FOF-1234-5678-9ABC", cache);
+            ForensicOffline.Licensing.SelroNixLicensingClient.LicenseDecision d = null!;
+            for (int i = 0; i < 50 && (d = await client.ActivateAsync()).OnlineError != null; i++) await Task.Delay(100);
+            Assert.False(d.Allowed);
+            Assert.Equal("not_licensed", d.Status);
+            Assert.False((await client.CheckAsync()).Allowed);
+            Assert.False(File.Exists(Path.Combine(cache, "licence-cache.json")));
+        }
+        finally { server.Kill(); }
+    }
+}
