@@ -67,9 +67,11 @@ BOOL PrintWindow(void *hwnd, void *hdc, uint32_t flags)
     int (*fromScan0)(int, int, int, int, void *, void **) = dlsym(gdip, "GdipCreateBitmapFromScan0");
     int (*drawImage)(void *, void *, int, int) = dlsym(gdip, "GdipDrawImageI");
     int (*disposeImage)(void *) = dlsym(gdip, "GdipDisposeImage");
+    int (*getDC)(void *, void **) = dlsym(gdip, "GdipGetDC");
+    int (*releaseDC)(void *, void *) = dlsym(gdip, "GdipReleaseDC");
     void *(*setErrorHandler)(void *) = dlsym(x11, "XSetErrorHandler");
     int (*sync)(void *, int) = dlsym(x11, "XSync");
-    if (!setErrorHandler || !sync || !openDisplay || !closeDisplay || !getGeometry || !getImage || !destroyImage || !fromScan0 || !drawImage || !disposeImage) return 0;
+    if (!getDC || !releaseDC || !setErrorHandler || !sync || !openDisplay || !closeDisplay || !getGeometry || !getImage || !destroyImage || !fromScan0 || !drawImage || !disposeImage) return 0;
 
     BOOL painted = 0;
     void *display = openDisplay(NULL);
@@ -85,11 +87,22 @@ BOOL PrintWindow(void *hwnd, void *hdc, uint32_t flags)
         && (image = getImage(display, window, 0, 0, w, h, ~0UL, 2 /* ZPixmap */)) != NULL)
     {
         void *bitmap = NULL;
-        /* 32 bits a pixel in BGRX order is GDI+'s PixelFormat32bppRGB; the HDC is the GpGraphics. */
-        if (image->bits_per_pixel == 32 && image->byte_order == 0
-            && fromScan0(image->width, image->height, image->bytes_per_line, 0x00022009, image->data, &bitmap) == 0)
+        /* 32 bits a pixel in BGRX order: made opaque, it is GDI+'s PixelFormat32bppARGB. The HDC
+           is the GpGraphics. */
+        int ok = image->bits_per_pixel == 32 && image->byte_order == 0;
+        for (int row = 0; ok && row < image->height; row++)
+            for (int col = 0; col < image->width; col++)
+                image->data[row * image->bytes_per_line + col * 4 + 3] = (char)0xFF;
+        if (ok && fromScan0(image->width, image->height, image->bytes_per_line, 0x0026200A, image->data, &bitmap) == 0)
         {
-            painted = drawImage(hdc, bitmap, 0, 0) == 0;
+            /* The Graphics refuses drawing while its DC is out: released for the draw, then taken
+               again, so the caller's ReleaseHdc still finds it out. */
+            void *again = NULL;
+            if (releaseDC(hdc, hdc) == 0)
+            {
+                painted = drawImage(hdc, bitmap, 0, 0) == 0;
+                getDC(hdc, &again);
+            }
             disposeImage(bitmap);
         }
         destroyImage(image);

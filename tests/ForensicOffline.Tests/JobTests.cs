@@ -15,8 +15,8 @@ public class JobTests
         return dir;
     }
 
-    private static ScanResult Scan(string evidence, string output) =>
-        ScanJob.Run(ScanJob.CollectInputs([evidence], true, [], null, false), new ScanOptions { CompareKey = new byte[32] },
+    private static ScanResult Scan(string evidence, string output, bool ocr = false) =>
+        ScanJob.Run(ScanJob.CollectInputs([evidence], true, [], null, ocr), new ScanOptions { CompareKey = new byte[32], Ocr = ocr },
             new Rules(), output, [], new Progress<ScanProgress>(), CancellationToken.None);
 
     [Fact]
@@ -70,6 +70,50 @@ public class JobTests
         Assert.NotEmpty(result.Gone);
         Assert.Empty(result.New);
         Assert.Equal(2, Cli.Run(["--compare", evidence, Path.Combine(dir, "new")]));
+    }
+    [Fact]
+    public void InstallReportsRunToTheirExitCode()
+    {
+        Environment.SetEnvironmentVariable("FO_INSTALL_SERVER", "http://localhost:9");
+        Assert.Equal(0, InstallReport.Installed());
+        Assert.Equal(0, InstallReport.Uninstalled());
+    }
+
+    [Fact]
+    public void OcrScanOfAPictureAndAScannedPdfWritesReports()
+    {
+        string dir = NewFolder(), evidence = Path.Combine(dir, "ev");
+        Directory.CreateDirectory(evidence);
+        using (var picture = new Bitmap(60, 20)) picture.Save(Path.Combine(evidence, "scan.png"), System.Drawing.Imaging.ImageFormat.Png);
+        File.WriteAllText(Path.Combine(evidence, "scan.pdf"), "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n"
+            + "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 200]>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n");
+        var result = Scan(evidence, Path.Combine(dir, "out"), ocr: true);
+        Assert.True(File.Exists(Path.Combine(result.OutputFolder, "report.html")));
+    }
+}
+
+/// <summary>The update feed and bug reports against the stand-in site.</summary>
+public class UpdateSiteTests
+{
+    [Fact]
+    public async Task FeedOffersANewerReleaseAndBugReportsArrive()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "fo-site-" + Guid.NewGuid().ToString("N")), release = Path.Combine(dir, "ForensicOffline.exe");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(release, "new build");
+        var newer = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", $"../../../../../stubs/update_server.py 5082 {dir}/bugs {release} 99.1") { UseShellExecute = false });
+        var none = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", $"../../../../../stubs/update_server.py 5083 {dir}/bugs") { UseShellExecute = false });
+        try
+        {
+            SelroNix.Ui.UpdateRelease? found = null;
+            for (int i = 0; i < 50 && (found = await SelroNix.Ui.Updates.FindAsync("forensic-offline", new Version(1, 0), site: "http://localhost:5082")) == null; i++) await Task.Delay(100);
+            Assert.Equal("99.1", found!.Version);
+            Assert.Null(await SelroNix.Ui.Updates.FindAsync("forensic-offline", new Version(1, 0), site: "http://localhost:5083"));
+            Assert.False((await SelroNix.Ui.BugReports.SendAsync("FOF", "Forensic Offline", "  ", null, null, site: "http://localhost:5082")).Ok);
+            Assert.True((await SelroNix.Ui.BugReports.SendAsync("FOF", "Forensic Offline", "The scan stopped at 40%.", null, [1, 2, 3], site: "http://localhost:5082")).Ok);
+            Assert.Contains("\"screenshot\":\"AQID\"", File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "bugs")).Single()));
+        }
+        finally { newer.Kill(); none.Kill(); }
     }
 }
 

@@ -404,8 +404,10 @@ internal static class InstallReport
         return 0;
     }
 
-    public static async Task SendAsync(string status, HttpMessageHandler? handler = null, string server = "https://activate.example:5443")
+    public static async Task SendAsync(string status, HttpMessageHandler? handler = null, string? server = null)
     {
+        // FO_INSTALL_SERVER points the report elsewhere, e.g. at this machine.
+        server ??= Environment.GetEnvironmentVariable("FO_INSTALL_SERVER") ?? "https://activate.example:5443";
         // A passed handler is not disposed with the client, so the caller keeps ownership of it.
         using var httpClient = handler is null ? new HttpClient() : new HttpClient(handler, disposeHandler: false);
         httpClient.Timeout = TimeSpan.FromSeconds(15);

@@ -41,14 +41,18 @@ public static class BugReports
         catch { return null; }
     }
 
+    /// <summary>Where reports go; SELRONIX_BUG_SITE points it elsewhere, e.g. at this machine.</summary>
+    public static readonly string Site = Environment.GetEnvironmentVariable("SELRONIX_BUG_SITE") ?? "https://selronix.co.za";
+
     /// <summary>Sends the report.
     /// <paramref name="screenshot"/> is PNG (or JPEG); oversized or missing images are dropped
     /// rather than failing the report. <paramref name="handler"/> is for tests.</summary>
     public static async Task<Answer> SendAsync(string appCode, string appName,
                                                string description, string? email, byte[]? screenshot,
                                                HttpMessageHandler? handler = null,
-                                               string site = "https://selronix.co.za")
+                                               string? site = null)
     {
+        site ??= Site;
         // Null becomes empty and surrounding spaces don't count: "  it broke  " trims to 8
         // characters, which is under MinDescription of 10, so it is refused before any network
         // call.

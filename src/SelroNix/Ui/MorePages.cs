@@ -215,7 +215,7 @@ internal sealed class BugView : PageView
             status.Message = "Sending…";
             // Unchecking the box sends null, even when a screenshot was captured.
             var result = await BugReports.SendAsync(appCode, updates.AppName, description.Text, email.Text,
-                screenshot: attach.Checked ? screenshot : null, site: "https://selronix.co.za");
+                screenshot: attach.Checked ? screenshot : null, site: BugReports.Site);
             status.Kind = result.Ok ? InfoKind.Success : InfoKind.Error;
             status.Message = result.Message;
             if (result.Ok)

@@ -64,11 +64,16 @@ internal class PageView : UserControl
                 var label = Fluent.Heading(heading);
                 if (first) label.Font = Fluent.Subtitle(13f);
                 else label.Margin = new Padding(0, 14, 0, 6);
+                stack.RowStyles.Add(new RowStyle(SizeType.AutoSize));
                 stack.Controls.Add(label);
             }
             else if (part is Control control)
             {
                 Place(control);
+                // A text box's row holds the height it was given, not one line of text.
+                stack.RowStyles.Add(control is TextBoxBase
+                    ? new RowStyle(SizeType.Absolute, Math.Max(control.Height, control.MinimumSize.Height) + control.Margin.Vertical)
+                    : new RowStyle(SizeType.AutoSize));
                 stack.Controls.Add(control);
             }
             first = false;
@@ -110,10 +115,16 @@ internal class PageView : UserControl
         return card;
     }
 
-    /// <summary>Controls that size themselves keep their size at the left; the rest stretch across.</summary>
+    /// <summary>Controls that size themselves keep their size at the left; the rest (text boxes and
+    /// plain panels too) stretch across, and a text box keeps the height it was given.</summary>
     internal static void Place(Control control)
     {
-        if (control.Dock is DockStyle.Top or DockStyle.Fill) return;
-        control.Anchor = control.AutoSize ? AnchorStyles.Left | AnchorStyles.Top : AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top;
+        if (control.Dock == DockStyle.Fill) return;
+        // A row docked to the top is placed by anchors instead, so its row takes its height.
+        if (control.Dock == DockStyle.Top) control.Dock = DockStyle.None;
+        if (control is TextBoxBase box) box.AutoSize = false;
+        bool keepsSize = control is ComboBox or UpDownBase
+            || control.AutoSize && (control is FlowLayoutPanel or TableLayoutPanel || control is not (TextBoxBase or Panel));
+        control.Anchor = keepsSize ? AnchorStyles.Left | AnchorStyles.Top : AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top;
     }
 }

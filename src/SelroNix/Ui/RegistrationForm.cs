@@ -26,6 +26,8 @@ internal sealed class RegistrationForm : Form
     /// `_slug` goes to both server calls, while `_appCode` only keys the saved registration.
     /// </summary>
     readonly string _appCode, _slug;
+    /// <summary>The registration site; SELRONIX_APPS_SITE points it elsewhere, e.g. at this machine.</summary>
+    static readonly string RegistrationSite = Environment.GetEnvironmentVariable("SELRONIX_APPS_SITE") ?? "https://apps.example";
     readonly TextBox _email = new TextBox { Width = 360, Font = Fluent.Body(10.5f) },
         _code = new TextBox { Width = 160, Font = Fluent.Body(12), MaxLength = 6, Visible = false };
     readonly Label _status = new Label
@@ -146,7 +148,7 @@ internal sealed class RegistrationForm : Form
             {
                 // Send step; a failed send leaves `_sent` false, so the next click retries sending
                 // rather than verifying.
-                var sent = await AppRegistration.SendCodeAsync(_email.Text.Trim(), _slug, null, "https://apps.example");
+                var sent = await AppRegistration.SendCodeAsync(_email.Text.Trim(), _slug, null, RegistrationSite);
                 Show_(sent.Ok, sent.Message);
                 if (sent.Ok)
                 {
@@ -159,7 +161,7 @@ internal sealed class RegistrationForm : Form
             }
             else
             {
-                var verified = await AppRegistration.VerifyAsync(_email.Text.Trim(), _code.Text.Trim(), _slug, null, "https://apps.example");
+                var verified = await AppRegistration.VerifyAsync(_email.Text.Trim(), _code.Text.Trim(), _slug, null, RegistrationSite);
                 Show_(verified.Ok, verified.Message);
                 if (verified.Ok)
                 {

@@ -48,7 +48,7 @@ public static class Updates
     /// Default for every site parameter; Parse also uses its host to decide which download URLs it
     /// accepts.
     /// </summary>
-    public const string Site = "https://selronix.example";
+    public static readonly string Site = Environment.GetEnvironmentVariable("SELRONIX_SITE") ?? "https://selronix.example";
     /// <summary>
     /// Minimum gap between answered checks in FindDailyAsync; an attempt that got no answer does
     /// not count toward it.
@@ -177,8 +177,9 @@ public static class Updates
     /// the same host as site. sizeBytes is optional and reads as 0 when it is absent or not an
     /// integer.
     /// </summary>
-    public static UpdateRelease? Parse(string json, string site = Site)
+    public static UpdateRelease? Parse(string json, string? site = null)
     {
+        site ??= Site;
         try
         {
             using var doc = JsonDocument.Parse(json);
@@ -232,8 +233,8 @@ public static class Updates
     /// </summary>
     public static async Task<UpdateRelease?> FindAsync(
         string slug, Version current, HttpMessageHandler? handler = null,
-        string site = Site, CancellationToken cancel = default) =>
-        (await LookUpAsync(slug, current, handler, site, cancel).ConfigureAwait(false)).Release;
+        string? site = null, CancellationToken cancel = default) =>
+        (await LookUpAsync(slug, current, handler, site ?? Site, cancel).ConfigureAwait(false)).Release;
 
     /* Why the bool matters: "no release published for this edition" is
        the site saying so, and the edition really is up to date. A
@@ -330,7 +331,7 @@ public static class Updates
        to prevent. */
     public static async Task<UpdateRelease?> FindDailyAsync(
         string slug, Version current, bool force = false,
-        HttpMessageHandler? handler = null, string site = Site,
+        HttpMessageHandler? handler = null, string? site = null,
         string? folder = null, Func<DateTime>? utcNow = null)
     {
         // Store installs and machines turned off by policy never reach the network or touch the
@@ -349,7 +350,7 @@ public static class Updates
         {
             // No cancellation token is passed, so the only limit on this request is the 15-second
             // client timeout.
-            var (reached, release) = await LookUpAsync(slug, current, handler, site, default)
+            var (reached, release) = await LookUpAsync(slug, current, handler, site ?? Site, default)
                 .ConfigureAwait(false);
             state.TriedUtc = now;
             state.Reached = reached;
