@@ -23,7 +23,7 @@ internal static class SelroNixTrial
         DateTime? start = AppRegistration.Install(appCode).RegisteredUtc;
         DateTime ends = (start ?? DateTime.UtcNow).AddDays(Days);
         bool active = start != null && DateTime.UtcNow < ends;
-        return new TrialState(active, active ? (int)Math.Ceiling((ends - DateTime.UtcNow).TotalDays) : 0, ends, start != null);
+        return new TrialState(active, start == null ? Days : active ? (int)Math.Ceiling((ends - DateTime.UtcNow).TotalDays) : 0, ends, start != null);
     }
 
     public static bool IsTrial(SelroNixLicensingClient.LicenseDecision? d)
