@@ -5,16 +5,21 @@ here, so this one listens on localhost:
                               sha256, sizeBytes), or 404 when none is given: "up to date".
   GET  /files/<name>          the release file itself.
   POST /api/bugs              keeps each report as a JSON file in the reports folder.
-Start: python3 stubs/update_server.py PORT REPORTS_DIR [RELEASE_FILE VERSION], then run the program
-with SELRONIX_SITE=http://localhost:PORT and SELRONIX_BUG_SITE=http://localhost:PORT.
-Updates.Parse takes only https download URLs, so the manifest names https on this host; this
-stand-in serves plain http, so a download from it fails as an unreachable one does."""
-import hashlib, json, os, sys, time
+Start: python3 stubs/update_server.py [--tls PEM] PORT REPORTS_DIR [RELEASE_FILE VERSION], then run
+the program with SELRONIX_SITE and SELRONIX_BUG_SITE set to http://localhost:PORT (https:// with
+--tls). Updates.Parse takes only https download URLs, so the manifest names https on this host: a
+download needs --tls, PEM holding the key and certificate for localhost, and that certificate
+trusted by Mono (cert-sync --user CERT)."""
+import hashlib, json, os, ssl, sys, time
 from http.server import BaseHTTPRequestHandler, HTTPServer
 
-PORT, REPORTS = int(sys.argv[1]), sys.argv[2]
-RELEASE = sys.argv[3] if len(sys.argv) > 4 else None
-VERSION = sys.argv[4] if len(sys.argv) > 4 else None
+ARGS = sys.argv[1:]
+TLS = ARGS[ARGS.index("--tls") + 1] if "--tls" in ARGS else None
+if TLS:
+    ARGS.remove("--tls"); ARGS.remove(TLS)
+PORT, REPORTS = int(ARGS[0]), ARGS[1]
+RELEASE = ARGS[2] if len(ARGS) > 3 else None
+VERSION = ARGS[3] if len(ARGS) > 3 else None
 
 
 class Site(BaseHTTPRequestHandler):
@@ -63,4 +68,9 @@ class Site(BaseHTTPRequestHandler):
 
 
 if __name__ == "__main__":
-    HTTPServer(("127.0.0.1", PORT), Site).serve_forever()
+    server = HTTPServer(("127.0.0.1", PORT), Site)
+    if TLS:
+        context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+        context.load_cert_chain(TLS)
+        server.socket = context.wrap_socket(server.socket, server_side=True)
+    server.serve_forever()

@@ -5,6 +5,7 @@ using Xunit;
 namespace ForensicOffline.Tests;
 
 /// <summary>The command-line jobs and the scan they rest on, through Cli and Core as the program joins them.</summary>
+[Collection("AppFolders.Root")]
 public class JobTests
 {
     private static string NewFolder()
@@ -96,21 +97,27 @@ public class JobTests
 public class UpdateSiteTests
 {
     [Fact]
-    public async Task FeedOffersANewerReleaseAndBugReportsArrive()
+    public async Task FeedOffersANewerReleaseItDownloadsAndBugReportsArrive()
     {
-        string dir = Path.Combine(Path.GetTempPath(), "fo-site-" + Guid.NewGuid().ToString("N")), release = Path.Combine(dir, "ForensicOffline.exe");
+        string dir = Path.Combine(Path.GetTempPath(), "fo-site-" + Guid.NewGuid().ToString("N")), release = Path.Combine(dir, "ForensicOffline.exe"), pem = Path.Combine(dir, "localhost.pem");
         Directory.CreateDirectory(dir);
         File.WriteAllText(release, "new build");
-        var newer = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", $"../../../../../stubs/update_server.py 5082 {dir}/bugs {release} 99.1") { UseShellExecute = false });
+        System.Diagnostics.Process.Start("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=localhost -addext subjectAltName=DNS:localhost -keyout {dir}/key.pem -out {dir}/cert.pem")!.WaitForExit();
+        File.WriteAllText(pem, File.ReadAllText($"{dir}/key.pem") + File.ReadAllText($"{dir}/cert.pem"));
+        var newer = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", $"../../../../../stubs/update_server.py --tls {pem} 5082 {dir}/bugs {release} 99.1") { UseShellExecute = false });
         var none = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", $"../../../../../stubs/update_server.py 5083 {dir}/bugs") { UseShellExecute = false });
+        // The stand-in's own certificate is the one trusted, as cert-sync would make it for the program.
+        string thumbprint = new System.Security.Cryptography.X509Certificates.X509Certificate2($"{dir}/cert.pem").Thumbprint;
+        using var trusting = new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, cert, _, _) => cert?.Thumbprint == thumbprint };
         try
         {
             SelroNix.Ui.UpdateRelease? found = null;
-            for (int i = 0; i < 50 && (found = await SelroNix.Ui.Updates.FindAsync("forensic-offline", new Version(1, 0), site: "http://localhost:5082")) == null; i++) await Task.Delay(100);
+            for (int i = 0; i < 50 && (found = await SelroNix.Ui.Updates.FindAsync("forensic-offline", new Version(1, 0), trusting, "https://localhost:5082")) == null; i++) await Task.Delay(100);
             Assert.Equal("99.1", found!.Version);
+            Assert.Equal("new build", File.ReadAllText(await SelroNix.Ui.Updates.DownloadAsync(found, null, trusting, Path.Combine(dir, "download"))));
             Assert.Null(await SelroNix.Ui.Updates.FindAsync("forensic-offline", new Version(1, 0), site: "http://localhost:5083"));
-            Assert.False((await SelroNix.Ui.BugReports.SendAsync("FOF", "Forensic Offline", "  ", null, null, site: "http://localhost:5082")).Ok);
-            Assert.True((await SelroNix.Ui.BugReports.SendAsync("FOF", "Forensic Offline", "The scan stopped at 40%.", null, [1, 2, 3], site: "http://localhost:5082")).Ok);
+            Assert.False((await SelroNix.Ui.BugReports.SendAsync("FOF", "Forensic Offline", "  ", null, null, site: "http://localhost:5083")).Ok);
+            Assert.True((await SelroNix.Ui.BugReports.SendAsync("FOF", "Forensic Offline", "The scan stopped at 40%.", null, [1, 2, 3], site: "http://localhost:5083")).Ok);
             Assert.Contains("\"screenshot\":\"AQID\"", File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "bugs")).Single()));
         }
         finally { newer.Kill(); none.Kill(); }
@@ -136,5 +143,48 @@ public class LicenceTests
             Assert.False(File.Exists(Path.Combine(cache, "licence-cache.json")));
         }
         finally { server.Kill(); }
+    }
+}
+
+/// <summary>The window under Xvfb: every page opens from the nav rail, a locked scan opens the
+/// licence page, and names added on the Names page are there after a restart.</summary>
+[Collection("AppFolders.Root")]
+public class WindowTests
+{
+    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+
+    private static bool Shows(Form form, string label) => All(form).Any(c => c is Label && c.Visible && c.Text == label);
+
+    private static void Click(Form form, string text)
+    {
+        var target = All(form).First(c => c.Text == text && (c is Button || c.GetType().Name == "NavItem"));
+        typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(target, [EventArgs.Empty]);
+        Application.DoEvents();
+    }
+
+    [Fact]
+    public void PagesOpenAndNamesSurviveARestart()
+    {
+        AppFolders.Root = Path.Combine(Path.GetTempPath(), "fo-window-" + Guid.NewGuid().ToString("N"));
+        using (var form = new FormMain([]))
+        {
+            form.Show();
+            Application.DoEvents();
+            foreach (var (item, label) in new[] { ("Find a person", "Find a person"), ("Results", "Report folders"), ("Rules", "Rules"), ("Updates", "Updates"),
+                ("Help", "Help and guides"), ("About", "About"), ("Licence", "Licence key"), ("Scan", "Evidence"), ("Names", "Names list") })
+            {
+                Click(form, item);
+                Assert.True(Shows(form, label), item);
+            }
+            All(form).OfType<TextBox>().First(t => t.Visible).Text = "Thandi";
+            Click(form, "Add");
+            Click(form, "Scan");
+            Click(form, "Start scan");
+            Assert.True(Shows(form, "Licence key"));
+        }
+        using var again = new FormMain([]);
+        again.Show();
+        Click(again, "Names");
+        Assert.Contains("Thandi", All(again).OfType<ListBox>().First(l => l.Visible).Items.Cast<string>());
     }
 }
