@@ -103,7 +103,7 @@ internal sealed partial class FormMain : Form
         _buyButton = _header.AddAction("Buy a licence", Fluent.Glyph.Cart);
         _buyButton.Visible = false;
         _buyButton.Click += static (_, _) => AppUpdates.Open(FoLicence.BuyUrl());
-        _updates = new AppUpdates(this, "Forensic Offline", "forensicoffline");
+        _updates = new AppUpdates(this, "Forensic Offline", "forensicoffline") { AppCode = FoLicence.AppCode };
         _updates.AddTo(_header);
 
         _rulesPage = new RulesPage();
