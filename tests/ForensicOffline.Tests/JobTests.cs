@@ -81,15 +81,49 @@ public class JobTests
     }
 
     [Fact]
-    public void OcrScanOfAPictureAndAScannedPdfWritesReports()
+    public void OcrReadsAPictureAndAScannedPdfPage()
     {
         string dir = NewFolder(), evidence = Path.Combine(dir, "ev");
         Directory.CreateDirectory(evidence);
-        using (var picture = new Bitmap(60, 20)) picture.Save(Path.Combine(evidence, "scan.png"), System.Drawing.Imaging.ImageFormat.Png);
-        File.WriteAllText(Path.Combine(evidence, "scan.pdf"), "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n"
-            + "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 200]>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n");
+        using (var picture = new Bitmap(1000, 220))
+        {
+            using (var g = Graphics.FromImage(picture))
+            using (var font = new Font(FontFamily.GenericSansSerif, 28))
+            {
+                g.Clear(Color.White);
+                g.DrawString("Email: anna.berg@example.com", font, Brushes.Black, 30, 30);
+                g.DrawString("Phone: 082 555 1234", font, Brushes.Black, 30, 120);
+            }
+            picture.Save(Path.Combine(evidence, "scan.png"), System.Drawing.Imaging.ImageFormat.Png);
+            var jpeg = new MemoryStream();
+            picture.Save(jpeg, System.Drawing.Imaging.ImageFormat.Jpeg);
+            // A scanned page: its content stream only draws the picture.
+            var pdf = new MemoryStream();
+            var offsets = new List<long>();
+            void Write(string text) => pdf.Write(System.Text.Encoding.ASCII.GetBytes(text), 0, text.Length);
+            void Object(string text, MemoryStream? data = null)
+            {
+                offsets.Add(pdf.Length);
+                Write($"{offsets.Count} 0 obj\n{text}");
+                data?.WriteTo(pdf);
+                Write(data == null ? "\nendobj\n" : "\nendstream\nendobj\n");
+            }
+            Write("%PDF-1.4\n");
+            Object("<</Type/Catalog/Pages 2 0 R>>");
+            Object("<</Type/Pages/Kids[3 0 R]/Count 1>>");
+            Object("<</Type/Page/Parent 2 0 R/MediaBox[0 0 500 110]/Resources<</XObject<</Im0 4 0 R>>>>/Contents 5 0 R>>");
+            Object($"<</Type/XObject/Subtype/Image/Width 1000/Height 220/ColorSpace/DeviceRGB/BitsPerComponent 8/Filter/DCTDecode/Length {jpeg.Length}>>stream\n", jpeg);
+            Object("<</Length 30>>stream\nq 500 0 0 110 0 0 cm /Im0 Do Q\nendstream");
+            long xref = pdf.Length;
+            Write($"xref\n0 6\n0000000000 65535 f \n{string.Concat(offsets.Select(o => $"{o:D10} 00000 n \n"))}trailer<</Size 6/Root 1 0 R>>\nstartxref\n{xref}\n%%EOF\n");
+            File.WriteAllBytes(Path.Combine(evidence, "scan.pdf"), pdf.ToArray());
+        }
         var result = Scan(evidence, Path.Combine(dir, "out"), ocr: true);
-        Assert.True(File.Exists(Path.Combine(result.OutputFolder, "report.html")));
+        foreach (string file in new[] { "scan.png", "scan.pdf" })
+        {
+            Assert.Contains(result.Findings, f => f.File.EndsWith(file) && f.Detector == "EMAIL");
+            Assert.Contains(result.Findings, f => f.File.EndsWith(file) && f.Detector == "PHONE_ZA");
+        }
     }
 }
 

@@ -1,6 +1,7 @@
 /*
  * A small PDF text reader: inflates the FlateDecode content streams, takes the text shown by the
- * Tj, TJ, ' and " operators (one page per content stream that draws text), and reads the document
+ * Tj, TJ, ' and " operators (one page per content stream that draws text or, as a scanned page does,
+ * only a picture - an empty page that OCR can read), and reads the document
  * information (/Title, /Author ...), form field values (/T, /V), links (/URI), XMP metadata and
  * whether the file is encrypted. Fonts with their own glyph codes (CID/ToUnicode) are counted as
  * unreadable rather than decoded.
@@ -15,6 +16,7 @@ public static class PdfText
 {
     private static readonly Regex Stream = new(@"<<((?:(?!>>\s*stream).){0,4000}?)>>\s*stream\r?\n", RegexOptions.Singleline | RegexOptions.CultureInvariant);
     private static readonly Regex Shown = new(@"(\((?:\\.|[^\\)])*\)|\[(?:\\.|[^\]\\])*\]|<[0-9A-Fa-f\s]*>)\s*(Tj|TJ|'|"")|\b(ET|T\*|Td|TD)\b", RegexOptions.CultureInvariant);
+    private static readonly Regex Picture = new(@"/[^\s/]+\s+Do\b", RegexOptions.CultureInvariant);
     private static readonly Regex Str = new(@"\((?:\\.|[^\\)])*\)|<[0-9A-Fa-f\s]*>", RegexOptions.CultureInvariant);
     private static readonly Regex Info = new(@"/(Title|Author|Subject|Keywords|Creator|Producer)\s*(\((?:\\.|[^\\)])*\)|<[0-9A-Fa-f\s]*>)", RegexOptions.CultureInvariant);
     private static readonly Regex Field = new(@"/T\s*(\((?:\\.|[^\\)])*\))[^>]{0,400}?/V\s*(\((?:\\.|[^\\)])*\))", RegexOptions.Singleline | RegexOptions.CultureInvariant);
@@ -37,7 +39,7 @@ public static class PdfText
             else if (dict.Contains("/Filter")) continue;
             string s = Encoding.Latin1.GetString(data);
             if (dict.Contains("/Metadata") || s.Contains("<x:xmpmeta")) { pdf.Metadata.Add(Encoding.UTF8.GetString(data)); continue; }
-            if (!s.Contains("BT")) continue;
+            if (!s.Contains("BT") && (dict.Contains("/Subtype") || !Picture.IsMatch(s))) continue;
             var page = new StringBuilder();
             foreach (Match t in Shown.Matches(s))
             {
