@@ -59,12 +59,18 @@ public class JobTests
         Directory.CreateDirectory(evidence);
         File.WriteAllText(Path.Combine(evidence, "a.log"), "login john.smith@example.com from 10.20.30.40");
         File.WriteAllText(Path.Combine(evidence, "b.log"), "contact mary.jones@example.org");
+        File.WriteAllText(Path.Combine(evidence, "people.csv"), "full_name,email\nJohn Smith,\nJohn Smith,john.smith@example.com\nPeter Brown,\n");
+        File.WriteAllText(Path.Combine(evidence, "memo.rtf"), @"{\rtf1\ansi{\info{\title Review}{\author Jan Pieterse}}\pard Contact anna@example.com\par}");
         var first = Scan(evidence, Path.Combine(dir, "old"));
+        // John Smith stands beside an email, so only Peter Brown is a name without an identifier.
+        Assert.Equal(1, first.Summary.Impact!.NamesOnly);
+        Assert.Contains(first.Findings, f => f.File.EndsWith("memo.rtf") && f.Context.StartsWith("Contact ["));
         Assert.True(File.Exists(Path.Combine(first.OutputFolder, "report.html")));
         Assert.True(File.Exists(Path.Combine(first.OutputFolder, "executive_report.html")));
         Assert.Contains(first.Findings, f => f.Detector == "EMAIL");
         File.Delete(Path.Combine(evidence, "b.log"));
         Scan(evidence, Path.Combine(dir, "new"));
+        Assert.True(Cli.Handles(["--compare", Path.Combine(dir, "old"), Path.Combine(dir, "new")]));
         Assert.Equal(0, Cli.Run(["--compare", Path.Combine(dir, "old"), Path.Combine(dir, "new")]));
         Assert.True(File.Exists(Path.Combine(dir, "new", "compare_report.html")));
         var result = ScanCompare.Run(Path.Combine(dir, "old"), null, Path.Combine(dir, "new"), null);
@@ -148,6 +154,7 @@ public class UpdateSiteTests
             SelroNix.Ui.UpdateRelease? found = null;
             for (int i = 0; i < 50 && (found = await SelroNix.Ui.Updates.FindAsync("forensic-offline", new Version(1, 0), trusting, "https://localhost:5082")) == null; i++) await Task.Delay(100);
             Assert.Equal("99.1", found!.Version);
+            Assert.Equal(["1.1"], SelroNix.Ui.ReleaseNotes.Parse("## 1.1 - 2026-12-01\n- Fix - faster\n## Roadmap\n- Next - OCR").Select(n => n.Version));
             Assert.Equal("new build", File.ReadAllText(await SelroNix.Ui.Updates.DownloadAsync(found, null, trusting, Path.Combine(dir, "download"))));
             Assert.Null(await SelroNix.Ui.Updates.FindAsync("forensic-offline", new Version(1, 0), site: "http://localhost:5083"));
             Assert.False((await SelroNix.Ui.BugReports.SendAsync("FOF", "Forensic Offline", "  ", null, null, site: "http://localhost:5083")).Ok);

@@ -151,7 +151,7 @@ public static class Impact
                 people[r] = p = new();
             return p;
         }
-        HashSet<string> namesOnly = new(System.StringComparer.OrdinalIgnoreCase);
+        HashSet<string> namesOnly = new(System.StringComparer.OrdinalIgnoreCase), linkedNames = new(System.StringComparer.OrdinalIgnoreCase);
         foreach (var g in rows)
         {
             List<Finding> keyed = [.. g.Where(f => Key(f) is not null)];
@@ -162,6 +162,9 @@ public static class Impact
                     namesOnly.Add(f.Value);
                 continue;
             }
+            // A name that also stands beside an identifier belongs to a person, not to the unlinked names.
+            foreach (Finding f in g.Where(f => f.Detector == "PERSON_NAME" || (f.Detector == "FIELD_NAME" && f.Value.Contains(' '))))
+                linkedNames.Add(f.Value);
 
             if (listRows.Contains(g.Key))
             {
@@ -204,7 +207,7 @@ public static class Impact
         return (new ImpactSummary
         {
             People = list.Count,
-            NamesOnly = namesOnly.Count,
+            NamesOnly = namesOnly.Count(n => !linkedNames.Contains(n)),
             ListRecords = listRows.Count,
             Approximate = truncated,
             ByKind = KindOrder.ToDictionary(k => k, k => list.Count(p => p.Kinds.Contains(k))).Where(kv => kv.Value > 0)

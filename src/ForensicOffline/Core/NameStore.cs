@@ -33,6 +33,8 @@ public sealed class NameStore
     /// </summary>
     private readonly Dictionary<string, NameEntry> _names = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _builtIn = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Built-in names whose kind or countries the user has changed, so Save keeps them.</summary>
+    private readonly HashSet<string> _edited = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Whether names seen in the data are learned.</summary>
     public bool Learn { get; set; } = true;
@@ -103,6 +105,8 @@ public sealed class NameStore
                 prior.FirstSeen = entry.FirstSeen;
                 prior.LastSeen = entry.LastSeen;
                 prior.Kind = NameKind.Merge(prior.Kind, entry.Kind);
+                prior.Countries = string.Join(" ", prior.Countries.Split(' ').Union(entry.Countries.Split(' ')).Where(c => c.Length > 0));
+                store._edited.Add(name);
             }
             else
             {
@@ -118,9 +122,9 @@ public sealed class NameStore
         {
             Learn = Learn,
             Detect = Detect,
-            // Built-ins serialise with their learned counts; a built-in that has learned nothing and is not
-            // removed need not be stored at all, which keeps the file small.
-            Names = _names.Values.Where(n => n.Source != "built-in" || n.Removed || n.Seen > 0)
+            // Built-ins serialise with their learned counts; a built-in that has learned nothing, is not
+            // removed and was not edited need not be stored at all, which keeps the file small.
+            Names = _names.Values.Where(n => n.Source != "built-in" || n.Removed || n.Seen > 0 || _edited.Contains(n.Name))
                           .OrderBy(n => n.Name, StringComparer.OrdinalIgnoreCase).ToList(),
         };
         // GetFullPath lets a bare file name resolve against the current directory, so
@@ -327,6 +331,7 @@ public sealed class NameStore
             // reports true.
             existing.Removed = false;
             existing.Kind = NameKind.Merge(existing.Kind, kind);
+            if (existing.Source == "built-in") _edited.Add(name);
             // A case-insensitive substring test, so the same code is not appended twice.
             if (countries.Length > 0 && !existing.Countries.Contains(countries, StringComparison.OrdinalIgnoreCase))
             {

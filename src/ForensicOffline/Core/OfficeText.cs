@@ -212,11 +212,11 @@ public static class OfficeText
 
     // --------------------------------------------------------------- RTF
 
-    // Groups whose text is never document content: fonts, colours, styles, themes, and the
-    // embedded binary payloads (objects and images).
+    // Groups whose text is never document content: fonts, colours, styles, themes, the document
+    // information (title, author, operator), and the embedded binary payloads (objects and images).
     private static readonly HashSet<string> SkipGroups = new(StringComparer.Ordinal)
     {
-        "fonttbl", "colortbl", "stylesheet", "pict", "objdata", "themedata", "colorschememapping",
+        "info", "fonttbl", "colortbl", "stylesheet", "pict", "objdata", "themedata", "colorschememapping",
         "datastore", "latentstyles", "listtable", "listoverridetable", "rsidtbl", "generator",
         "xmlnstbl", "mmathPr", "filetbl", "pgdsctbl", "wgrffmtfilter", "blipuid", "panose",
         "fontemb", "bkmkstart", "bkmkend", "pnseclvl", "listtext",

@@ -70,6 +70,9 @@ public static class ReleaseNotes
                 version = (split < 0 ? header : header[..split]).Trim();
                 date = split < 0 ? "" : header[(split + 3)..].Trim();
                 changes = new List<string>();
+                // A header whose first word is not a version number, such as "## Roadmap" or
+                // "## Known issues", starts a section that is not a release; its lines are skipped.
+                if (version.Length == 0 || !char.IsDigit(version[0])) { version = null; changes = null; }
             }
             else if (changes is not null && line.TrimStart().StartsWith("- ", StringComparison.Ordinal) && !char.IsWhiteSpace(line, 0))
             {
