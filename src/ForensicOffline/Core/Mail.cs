@@ -349,7 +349,10 @@ public static partial class Mail
         int a2 = a1 >= 0 ? v.IndexOf('\'', a1 + 1) : -1;
         string? cs = a1 > 0 ? v[..a1] : null;
         string raw = a2 >= 0 ? v[(a2 + 1)..] : v;
-        try { return Charset(cs).GetString(WebUtility.UrlDecodeToBytes(Encoding.ASCII.GetBytes(raw), 0, raw.Length)); }
+        // A plus sign is a literal character in this encoding, so it is escaped before the URL
+        // decoder, which would read it as a space.
+        byte[] bytes = Encoding.ASCII.GetBytes(raw.Replace("+", "%2B"));
+        try { return Charset(cs).GetString(WebUtility.UrlDecodeToBytes(bytes, 0, bytes.Length)); }
         catch { return raw; }
     }
 

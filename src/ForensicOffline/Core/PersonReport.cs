@@ -124,8 +124,8 @@ public static class PersonReport
                 body.Append("</div>");
             }
             body.Append("</section>");
-            // This ends the file loop once the inner loop has gone past the cap.
-            if (shown_ > MaxRecordsShown) break;
+            // This ends the file loop once the cap is reached, so no empty section follows.
+            if (shown_ >= MaxRecordsShown) break;
         }
         var notes = new List<string>();
         // Notes are plain text and are encoded when joined into noticeHtml below.

@@ -420,11 +420,15 @@ public sealed class Scanner
             }
             if (!Allowed(cand.Det.Category, cand.Det.Severity, cand.Value))
                 continue;
+            // A capturing detector's match can start with a key ("password="); the context keeps
+            // that text and marks only the captured value (a value outside its match marks the match).
+            int at = text.IndexOf(cand.Value, cand.Start, cand.End - cand.Start, StringComparison.Ordinal);
+            var (vs, ve) = at < 0 ? (cand.Start, cand.End) : (at, at + cand.Value.Length);
             Add(new Finding
             {
                 File = _curFile, Source = source ?? _curSource, Location = location, Field = fieldName,
                 Detector = cand.Det.Id, Label = cand.Det.Label, Category = cand.Det.Category, Severity = cand.Det.Severity,
-                Value = cand.Value, Note = cand.Note, Context = Context(text, cand.Start, cand.End, cand.Value, values, cand.Det.Id)
+                Value = cand.Value, Note = cand.Note, Context = Context(text, vs, ve, cand.Value, values, cand.Det.Id)
             });
             added++;
         }
@@ -1658,7 +1662,7 @@ public sealed class Scanner
         if (!MemberWanted(inner) && FileTypes.GroupOf(inner) != null)
             return "contains " + inner + " (a file type that is switched off)";
         Member(tally, inner, inner, () => new GZipStream(open(), CompressionMode.Decompress), -1);
-        return tally.Failed <= 0 ? "unpacked " + inner : "could not be unpacked";
+        return tally.Failed > 0 ? "could not be unpacked" : tally.TooBig > 0 ? inner + " skipped (too large or nested too deep)" : "unpacked " + inner;
     }
 
     private T Within<T>(string label, Func<T> scan)

@@ -227,7 +227,7 @@ public static class TextTools
     public static string MaskSecret(string value, MaskSettings? settings = null, bool alreadyMasked = false)
     {
         var s = settings ?? MaskSettings.Default;
-        var text = alreadyMasked ? value : Mask(value, s);
+        var text = alreadyMasked || value.EndsWith('•') ? value : Mask(value, s);
         // Masked emails and text already ending in • are returned as they are, so masking twice
         // gives the same result.
         if (text.Contains("***@", StringComparison.Ordinal) || text.EndsWith('•')) return text;

@@ -490,7 +490,9 @@ internal sealed class RulesPage : UserControl
         // With no pending edits, the saved file is updated directly and the page is reloaded as
         // clean. The contains check ignores case, so "A@x" isn't added when "a@x" is already
         // listed.
-        var rules = AppSettings.LoadRules(out _);
+        var rules = AppSettings.LoadRules(out var loadError);
+        // An unreadable rules file is not overwritten with empty rules.
+        if (loadError is not null) { SetState($"rules.json couldn't be read ({loadError}) - the values were not added.", Fluent.Danger); return; }
         foreach (var v in values)
             if (!rules.AllowValues.Contains(v, StringComparer.OrdinalIgnoreCase)) rules.AllowValues.Add(v);
         AppSettings.SaveRules(rules);

@@ -585,7 +585,7 @@ internal static class FluentInput
                 if (focused && child.Enabled && child is not TextBoxBase { ReadOnly: true })
                 {
                     // The accent keyline only on focused, editable inputs.
-                    var clipRegion = g.Clip;
+                    using var clipRegion = g.Clip;
                     // Clipping to the rounded path makes the 2px bar follow the rounded bottom
                     // corners. The previous clip is put back afterwards.
                     g.SetClip(field, CombineMode.Intersect);

@@ -139,11 +139,15 @@ internal sealed partial class StandardMenu
         var exe = Environment.ProcessPath ?? System.Windows.Forms.Application.ExecutablePath;
         // The relaunch hangs on `FormClosed`, so if the close is cancelled the event never fires
         // and no restart happens; relaunch errors are swallowed.
-        main.FormClosed += (_, _) =>
+        FormClosedEventHandler relaunch = (_, _) =>
         {
             try { SelroNix.Ui.Updates.Restart(exe); } catch { /* closing anyway */ }
         };
+        main.FormClosed += relaunch;
         main.Close();
+        // Close raises FormClosed before it returns; after a cancelled close the handler goes, so
+        // a later ordinary exit does not relaunch.
+        main.FormClosed -= relaunch;
     }
 
     /// <summary>
