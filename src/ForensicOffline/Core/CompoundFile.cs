@@ -14,7 +14,7 @@ namespace ForensicOffline.Core;
 /// </summary>
 public sealed class CompoundFile
 {
-    private readonly byte[] _d;
+    private readonly byte[] _data;
     /// <summary>
     /// Sector size in bytes, either 512 or 4096.
     /// </summary>
@@ -43,7 +43,7 @@ public sealed class CompoundFile
 
     public CompoundFile(byte[] data)
     {
-        _d = data;
+        _data = data;
         if (data.Length < 512) throw new InvalidDataException("too short for a compound file");
         // The header fields sit at fixed offsets: sector shift at 30, FAT sector count at 44,
         // first directory sector at 48, mini cutoff at 56, mini FAT start at 60, and DIFAT start
@@ -132,14 +132,14 @@ public sealed class CompoundFile
     private int Offset(uint sector)
     {
         long off = (sector + 1L) * _sector;
-        if (off < 0 || off + _sector > _d.Length + (long)_sector) throw new InvalidDataException("sector outside the file");
+        if (off < 0 || off + _sector > _data.Length + (long)_sector) throw new InvalidDataException("sector outside the file");
         return (int)off;
     }
 
     private void Copy(int off, byte[] buf, int o, int n)
     {
-        int k = Math.Min(n, _d.Length - off);
-        if (k > 0) Buffer.BlockCopy(_d, off, buf, o, k);
+        int k = Math.Min(n, _data.Length - off);
+        if (k > 0) Buffer.BlockCopy(_data, off, buf, o, k);
     }
 
     /// <summary>
@@ -167,7 +167,7 @@ public sealed class CompoundFile
         if (e.Type != 2 || e.Size == 0) return [];
         if (e.Size < _miniCutoff)
             return ReadChain(e.Start, _miniFat, 64, (s, buf, o) => { long a = s * 64L; if (a + 64 <= _mini.Length) Buffer.BlockCopy(_mini, (int)a, buf, o, 64); }, e.Size, _mini.Length / 64 + 1);
-        return ReadChain(e.Start, _fat, _sector, (s, b, o) => Copy(Offset(s), b, o, _sector), e.Size, _d.Length / _sector + 1);
+        return ReadChain(e.Start, _fat, _sector, (s, b, o) => Copy(Offset(s), b, o, _sector), e.Size, _data.Length / _sector + 1);
     }
 
     /// <summary>

@@ -169,7 +169,7 @@ public static class ExecutiveReport
             }
         // This file holds per-value totals for occurrences past the finding limit, so values the
         // one-by-one list left out still reach the counts and tables.
-        var unlisted = ReportCrypto.OpenReportFile(folder, "unlisted_values.jsonl", password);
+        var unlisted = ReportCrypto.OpenReportFile(folder, Reports.UnlistedFile, password);
         if (unlisted != null)
             foreach (var line in ReportCrypto.ReadLines(unlisted))
             {
@@ -493,11 +493,11 @@ public static class ExecutiveReport
             // These four kinds trigger the sentence saying notification is likely; they are listed
             // in this fixed order. Example: ID numbers and card details present gives "ID or
             // passport number, bank or card details are among it".
-            var bites = new[] { "ID or passport number", "Bank or card details", "Passwords and credentials", "Special personal information (POPIA s26)" }
+            var notifiableKinds = new[] { "ID or passport number", "Bank or card details", "Passwords and credentials", "Special personal information (POPIA s26)" }
                 .Where(impact.ByKind.ContainsKey).ToList();
             // Every kind present goes into the draft letter's "information involved" sentence,
             // lowercased by Lower to read mid-sentence.
-            string bitesText = string.Join(", ", Impact.KindOrder.Where(impact.ByKind.ContainsKey).Select(Lower));
+            string kindsText = string.Join(", ", Impact.KindOrder.Where(impact.ByKind.ContainsKey).Select(Lower));
             var caveats = new List<string>();
             // Names found without an ID, email or phone are not counted as people, so they are
             // mentioned separately as possibly more.
@@ -514,14 +514,14 @@ public static class ExecutiveReport
 <p>The information found is about <b class="s-high">about {{people}} people</b> - counted by their ID or passport numbers, email addresses and phone numbers, where the ones in the same record, or sharing one, are one person. It is an estimate: one person with two unconnected email addresses counts twice.</p>
 <table><thead><tr><th>Information about them</th><th class="num">People</th><th></th></tr></thead><tbody>{{peopleRows}}</tbody></table>
 {{string.Concat(caveats.Select(c => "<p class=\"small\">" + E(c) + "</p>"))}}
-<p>{{(bites.Count > 0
-        ? "Because " + E(string.Join(", ", bites.Select(Lower))) + " " + (bites.Count == 1 ? "is" : "are") +
+<p>{{(notifiableKinds.Count > 0
+        ? "Because " + E(string.Join(", ", notifiableKinds.Select(Lower))) + " " + (notifiableKinds.Count == 1 ? "is" : "are") +
           " among it, unauthorised access to this information is likely to need notifying."
         : "")}} Under POPIA section 22, when personal information has been accessed or acquired by an unauthorised person, the responsible party must notify the Information Regulator and the people concerned as soon as reasonably possible. The Information Officer decides; this report is not legal advice.
 The people, with their identifiers (masked unless the scan revealed values), are in <b>affected_people.csv</b>{{(s.Encrypted ? " (in findings-encrypted.zip)" : "")}}.</p>
 <div class="draft"><div class="small"><b>Draft notice to the people concerned</b> - adapt before use</div>
 <p>Dear [name],</p>
-<p>We are writing to tell you about a security compromise involving your personal information. On [date] we became aware that [what happened]. The information involved includes your {{E(bitesText)}}.</p>
+<p>We are writing to tell you about a security compromise involving your personal information. On [date] we became aware that [what happened]. The information involved includes your {{E(kindsText)}}.</p>
 <p>We have [what you have done to contain it and to prevent it happening again]. We recommend that you [steps they can take: for example, change passwords, watch bank statements, place a protective registration with the credit bureaus]. [If known: the identity of the unauthorised person.]</p>
 <p>We have notified the Information Regulator. For questions, contact our Information Officer, [name], at [email / phone].</p></div>
 </section>

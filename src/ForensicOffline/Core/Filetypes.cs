@@ -136,14 +136,14 @@ public static class FileTypes
         // The filter is a flat sequence of description|patterns pairs joined by "|". Images appear
         // only in their own entry, not under "All supported files".
         return string.Join("|",
-            "All supported files|" + si(SqliteExt, JsonlExt, JsonExt, CsvExt, XmlExt, ConfigExt, PlainExt, WordExt, ExcelExt, PowerPointExt, OpenDocExt, LegacyOfficeExt, PdfExt, EmailExt, ArchiveExt),
-            "Databases and JSON|" + si(SqliteExt, JsonlExt, JsonExt),
-            "Text, logs, CSV and XML|" + si(CsvExt, XmlExt, ConfigExt, PlainExt),
-            "Office documents|" + si(WordExt, ExcelExt, PowerPointExt, OpenDocExt, LegacyOfficeExt),
-            "PDF|" + si(PdfExt),
-            "Email|" + si(EmailExt),
-            "Archives|" + si(ArchiveExt),
-            "Images (read with OCR)|" + si(ImageExt),
+            "All supported files|" + Patterns(SqliteExt, JsonlExt, JsonExt, CsvExt, XmlExt, ConfigExt, PlainExt, WordExt, ExcelExt, PowerPointExt, OpenDocExt, LegacyOfficeExt, PdfExt, EmailExt, ArchiveExt),
+            "Databases and JSON|" + Patterns(SqliteExt, JsonlExt, JsonExt),
+            "Text, logs, CSV and XML|" + Patterns(CsvExt, XmlExt, ConfigExt, PlainExt),
+            "Office documents|" + Patterns(WordExt, ExcelExt, PowerPointExt, OpenDocExt, LegacyOfficeExt),
+            "PDF|" + Patterns(PdfExt),
+            "Email|" + Patterns(EmailExt),
+            "Archives|" + Patterns(ArchiveExt),
+            "Images (read with OCR)|" + Patterns(ImageExt),
             "All files|*.*");
     }
 
@@ -151,5 +151,5 @@ public static class FileTypes
     /// Each extension becomes a "*.ext" pattern and all are joined with ";", so PdfExt gives
     /// "*.pdf".
     /// </summary>
-    internal static string si(params HashSet<string>[] sets) => string.Join(";", sets.SelectMany(s => s).Select(e => "*" + e));
+    internal static string Patterns(params HashSet<string>[] sets) => string.Join(";", sets.SelectMany(s => s).Select(e => "*" + e));
 }

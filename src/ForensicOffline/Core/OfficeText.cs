@@ -153,7 +153,7 @@ public static class OfficeText
                         if (++paraCount % 256 == 0) cancel.ThrowIfCancellationRequested();
                         // The label is built when the paragraph ends. A paragraph in the second
                         // cell of the first row of the first table gets table 1 | row 1 | cell 2.
-                        yield return (So(label), sb.ToString());
+                        yield return (BuildLabel(label), sb.ToString());
                     }
                     else if (In(d.TextNames, reader) && textDepth > 0) textDepth--;
                     break;
@@ -170,7 +170,7 @@ public static class OfficeText
         // The label is chosen in this order: the LabelAttr value if that attribute was present,
         // then the innermost table position, then Label with paraCount. With Prefix P, the third
         // plain paragraph is labelled P | paragraph 3.
-        string So(string? label)
+        string BuildLabel(string? label)
         {
             var p = d.Prefix.Length > 0 ? d.Prefix + " | " : "";
             if (label is not null) return p + d.Label + " " + label;

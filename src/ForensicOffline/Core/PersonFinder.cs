@@ -98,7 +98,7 @@ public sealed class PersonQuery
         // An email address.
         if (line.Contains('@'))
             return Regex.IsMatch(line, @"\A[^@\s]+@[^@\s]+\.[^@\s]+\z")
-                 ? (T("Email", line, $@"(?<![\w.+\-]){Regex.Escape(line)}(?![\w\-])"), null)
+                 ? (SinglePattern("Email", line, $@"(?<![\w.+\-]){Regex.Escape(line)}(?![\w\-])"), null)
                  : (null, "not a complete email address");
 
         // For "082 123 4567" this gives "0821234567". It is treated as a number only if every
@@ -111,7 +111,7 @@ public sealed class PersonQuery
             // A 13-digit value becomes an ID term only when Detectors.SaId returns non-null for
             // it. Otherwise it falls through to the phone and number rules below.
             if (digits.Length == 13 && Detectors.SaId(digits, "", 0, 0) is not null)
-                return (T("SA ID number", line, $@"(?<!\d){Flexible(digits)}(?!\d)"), null);
+                return (SinglePattern("SA ID number", line, $@"(?<!\d){Flexible(digits)}(?!\d)"), null);
 
             // Normalise the phone number to its last nine digits and let any separators sit between them,
             // so "0821234567", "+27821234567" and "082 123 4567" are all found however they were written.
@@ -123,19 +123,19 @@ public sealed class PersonQuery
             // 27 (optionally followed by "(0)"), or 0 / "(0" in front of those nine digits. The
             // digit lookarounds stop it matching inside a longer run of digits.
             if (core is not null)
-                return (T("Phone", line, $@"(?<!\d)(?:(?:\+|00)?27[\s\-.]{{0,2}}(?:\(0\))?|\(?0){Flexible(core)}(?!\d)"), null);
+                return (SinglePattern("Phone", line, $@"(?<!\d)(?:(?:\+|00)?27[\s\-.]{{0,2}}(?:\(0\))?|\(?0){Flexible(core)}(?!\d)"), null);
 
             // Any other number typed with a leading '+' is kept as a phone number exactly as
             // written. This runs before the 6-digit minimum, so a 5-digit number written with '+'
             // is still accepted.
             if (line.TrimStart().StartsWith('+'))
-                return (T("Phone", line, $@"(?<!\d){Flexible(digits)}(?!\d)"), null);
+                return (SinglePattern("Phone", line, $@"(?<!\d){Flexible(digits)}(?!\d)"), null);
 
             // Only bare numbers of exactly 5 digits reach this refusal.
             if (digits.Length < 6)
                 return (null, "a number this short would match too much - at least 6 digits");
 
-            return (T("Number", line, $@"(?<!\d){Flexible(digits)}(?!\d)"), null);
+            return (SinglePattern("Number", line, $@"(?<!\d){Flexible(digits)}(?!\d)"), null);
         }
 
         // A person's name: every word has to be in the same record, whatever the order.
@@ -171,14 +171,14 @@ public sealed class PersonQuery
         // Before this, runs of escaped spaces were replaced with \s+, so "Flat  4B" also matches
         // "Flat 4B" or a tab between the two parts. The \w lookarounds keep the text from matching
         // inside a longer word.
-        return (T("Text", line, $@"(?<![\w]){text}(?![\w])"), null);
+        return (SinglePattern("Text", line, $@"(?<![\w]){text}(?![\w])"), null);
     }
 
     /// <summary>
     /// Every non-name term goes through here as a single compiled, case-insensitive pattern with
     /// the shared timeout.
     /// </summary>
-    private static PersonTerm T(string kind, string text, string pattern)
+    private static PersonTerm SinglePattern(string kind, string text, string pattern)
         => new() { Kind = kind, Text = text, Patterns = [new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant, Timeout)] };
 }
 

@@ -71,7 +71,7 @@ public static class PersonReport
         var body = new StringBuilder();
         // The count runs across all files, so the cap applies to the page as a whole, not to each
         // file.
-        int shown_ = 0;
+        int recordsShown = 0;
         // GroupBy keeps files in the order they first appear and OrderBy is stable, so files that
         // share int.MaxValue stay in Records order.
         foreach (var g in r.Records.GroupBy(x => x.File).OrderBy(g => order.GetValueOrDefault(g.Key, int.MaxValue)))
@@ -82,10 +82,10 @@ public static class PersonReport
 
             foreach (var (_, rec, terms) in rows)
             {
-                // The post-increment matters here. When record 3,001 is reached, shown_ is 3000,
-                // so the loop breaks and shown_ becomes 3001. That value is what the check after
+                // The post-increment matters here. When record 3,001 is reached, recordsShown is 3000,
+                // so the loop breaks and recordsShown becomes 3001. That value is what the check after
                 // the section uses to end the outer loop as well.
-                if (shown_++ >= MaxRecordsShown) break;
+                if (recordsShown++ >= MaxRecordsShown) break;
                 // Term kinds are removed when repeated, so a record matched by two name lines says
                 // "matches: Name" once.
                 string why = string.Join(", ", terms.Select(t => r.Query.Terms[t].Kind).Distinct());
@@ -125,7 +125,7 @@ public static class PersonReport
             }
             body.Append("</section>");
             // This ends the file loop once the cap is reached, so no empty section follows.
-            if (shown_ >= MaxRecordsShown) break;
+            if (recordsShown >= MaxRecordsShown) break;
         }
         var notes = new List<string>();
         // Notes are plain text and are encoded when joined into noticeHtml below.

@@ -148,12 +148,12 @@ public static partial class ReportCrypto
 
         // A 5,016-byte DATA gives 5,000 plain bytes, the last 16 being the tag; DATA shorter than
         // 16 bytes makes the length negative and the allocation throws.
-        var plain = new byte[data.Length - SaltLen];          // data is ciphertext + GCM tag
+        var plain = new byte[data.Length - 16];          // data is ciphertext + GCM tag
         try
         {
             // A tag mismatch means either a wrong password or changed data, and both reach the
             // caller as WrongPasswordException.
-            using var gcm = new AesGcm(key, SaltLen);
+            using var gcm = new AesGcm(key, 16);
             // Decrypt checks the tag over the whole ciphertext, so nothing is gunzipped unless it
             // authenticated.
             gcm.Decrypt(nonce, data.AsSpan(0, plain.Length), data.AsSpan(plain.Length), plain);

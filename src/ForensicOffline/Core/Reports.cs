@@ -194,7 +194,7 @@ public static class Reports
         var pwkey = scanner.Options.Password;
         // When a report password is set, the per-finding files are written only inside one
         // encrypted zip. The HTML reports are encrypted with the same password afterwards.
-        var reportZip = Path.Combine(outdir, "findings-encrypted.zip");
+        var reportZip = Path.Combine(outdir, ReportCrypto.DataZip);
 
         // With a password, loose files from an earlier unencrypted run are removed; without one,
         // a zip from an earlier encrypted run is removed.
@@ -374,10 +374,10 @@ public static class Reports
             // Sums SeverityWeight over the unique values. RiskRating turns the sum into a word: 0
             // gives None, 1 to 19 Low, 20 to 99 Medium, 100 to 499 High, and 500 or more Critical;
             // a sum of 150, for example, is High.
-            int sev = fileValues.Values.Sum(Detectors.SeverityWeight);
+            int score = fileValues.Values.Sum(Detectors.SeverityWeight);
 
             // One word for how serious it is; the numbers stay beside it in the table.
-            string risk = RiskRating(sev);
+            string risk = RiskRating(score);
 
             // The same rule as byCat, limited to this file.
             var fileByCat = new Dictionary<string, int>();
@@ -406,13 +406,13 @@ public static class Reports
                 s.Findings += u.Count; s.Carved += u.Carved;
             }
             // A category's unique values and its risk, counting a shared value once.
-            var catWorst = new Dictionary<(string cat, string det, string value), int>();
+            var catValues = new Dictionary<(string cat, string det, string value), int>();
             // The key includes the category, so the same detector and value counted under two
             // categories count once in each. Within one category, a repeated value still counts
             // once.
-            foreach (var f in ff) catWorst[(f.Category, f.Detector, f.Value)] = f.Severity;
-            foreach (var u in fu) catWorst[(u.Category, u.Detector, u.Value)] = u.Severity;
-            foreach (var (key, s) in catWorst)
+            foreach (var f in ff) catValues[(f.Category, f.Detector, f.Value)] = f.Severity;
+            foreach (var u in fu) catValues[(u.Category, u.Detector, u.Value)] = u.Severity;
+            foreach (var (key, s) in catValues)
             {
                 var cs = CS(key.cat);
                 cs.Unique++;
@@ -431,7 +431,7 @@ public static class Reports
                 Findings = ff.Count + unlistedOcc, FindingsNotListed = unlistedOcc,
                 UniqueValues = fileValues.Count, High = fileValues.Values.Count(s => s == 3),
                 Carved = ff.Count(f => f.Source == "carved") + fu.Sum(u => u.Carved),
-                RiskScore = sev, Risk = risk,
+                RiskScore = score, Risk = risk,
                 ByCategory = fileByCat, CategoryStats = catStats,
             });
         }
@@ -470,7 +470,7 @@ public static class Reports
 
         // Person report: written only for a person search, encrypted with the report password
         // when one is set; otherwise a copy from an earlier run is removed.
-        string personReportPath = P("person_report.html");
+        string personReportPath = P(PersonReport.FileName);
         // Only a person search produces a person report; every other run removes any earlier copy.
         if (scanner.PersonResult is { } pr)
         {

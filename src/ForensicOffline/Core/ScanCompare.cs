@@ -99,7 +99,7 @@ public static class ScanCompare
                 item.Files.Add(finding.GetValueOrDefault("file") ?? "");
             }
         }
-        Stream? unlistedStream = ReportCrypto.OpenReportFile(folder, "unlisted_values.jsonl", password);
+        Stream? unlistedStream = ReportCrypto.OpenReportFile(folder, Reports.UnlistedFile, password);
         if (unlistedStream is not null)
         {
             foreach (string line in ReportCrypto.ReadLines(unlistedStream))
@@ -164,12 +164,12 @@ public static class ScanCompare
         }
 
         // Paths are matched ignoring case, so C:\A.txt and c:\a.txt count as one file.
-        var byFile = result.Older.Files.ToDictionary(f => f.Path, f => f, StringComparer.OrdinalIgnoreCase);
+        var byFileBefore = result.Older.Files.ToDictionary(f => f.Path, f => f, StringComparer.OrdinalIgnoreCase);
         var byFileNow = result.Newer.Files.ToDictionary(f => f.Path, f => f, StringComparer.OrdinalIgnoreCase);
-        foreach (string path in byFile.Keys.Union(byFileNow.Keys, StringComparer.OrdinalIgnoreCase)
+        foreach (string path in byFileBefore.Keys.Union(byFileNow.Keys, StringComparer.OrdinalIgnoreCase)
                                           .OrderBy(p => p, StringComparer.OrdinalIgnoreCase))
         {
-            FileSummary? before = byFile.GetValueOrDefault(path);
+            FileSummary? before = byFileBefore.GetValueOrDefault(path);
             FileSummary? now = byFileNow.GetValueOrDefault(path);
             // A path missing from one side yields null on that side in both comparisons. A path
             // present on both sides is listed only when its score or finding count differs.
@@ -253,23 +253,23 @@ th{background:#f1f5f9;font-size:12px}.num{text-align:right}.mono{font-family:Con
     }
 
     /// <summary>
-    /// Returns the stored item for the key, or creates and stores one from x. Attributes on later
+    /// Returns the stored item for the key, or creates and stores one from attrs. Attributes on later
     /// lines for the same key are ignored.
     /// </summary>
     private static Item GetItem(
         Dictionary<(string, string), Item> items,
         string det,
         string hash,
-        Dictionary<string, string> x) =>
+        Dictionary<string, string> attrs) =>
         items.TryGetValue((det, hash), out Item? item)
             ? item
             : items[(det, hash)] = new Item
               {
                                                       Detector = det,
-                                                      Label = Attr(x, "label"),
-                                                      Category = Attr(x, "category"),
-                                                      Value = Attr(x, "value"),
-                                                      Severity = Attr(x, "severity") switch
+                                                      Label = Attr(attrs, "label"),
+                                                      Category = Attr(attrs, "category"),
+                                                      Value = Attr(attrs, "value"),
+                                                      Severity = Attr(attrs, "severity") switch
                                                       {
                                                           "High" => 3,
                                                           "Medium" => 2,
@@ -280,7 +280,7 @@ th{background:#f1f5f9;font-size:12px}.num{text-align:right}.mono{font-family:Con
     /// <summary>
     /// Missing keys and null values both become empty strings.
     /// </summary>
-    private static string Attr(Dictionary<string, string> x, string k) => x.TryGetValue(k, out var v) ? v ?? "" : "";
+    private static string Attr(Dictionary<string, string> attrs, string k) => attrs.TryGetValue(k, out var v) ? v ?? "" : "";
 
     /// <summary>
     /// Negated so that an ascending sort puts the highest severity first.
