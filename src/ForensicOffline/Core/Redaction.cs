@@ -174,7 +174,7 @@ public static class Redaction {
         byte[] raw = File.ReadAllBytes(src);
         (Encoding enc, bool bom) = Sniff(raw);
         // The preamble is 3 bytes for UTF-8 and 2 for UTF-16. It is skipped so the BOM isn't
-        // decoded as text, and it is written back at 110.
+        // decoded as text, and it is written back below.
         int pre = bom ? enc.GetPreamble().Length : 0;
         string text = r.Apply(enc.GetString(raw, pre, raw.Length - pre));
         using var fs = new FileStream(copy, FileMode.Create, FileAccess.Write);
@@ -309,7 +309,7 @@ public static class Redaction {
             // is even. A blob with any zero byte that fails this test returns null.
             if (zeros > b.Length / 4 && b.Length % 2 == 0)
                 return (new UnicodeEncoding(false, false, true).GetString(b), Encoding.Unicode);
-            // Both decoders throw on invalid input, which ends in the null at 214.
+            // Both decoders throw on invalid input, which ends in the null below.
             if (zeros == 0) return (new UTF8Encoding(false, true).GetString(b), new UTF8Encoding(false));
         } catch (DecoderFallbackException) { }
         return null;

@@ -1336,7 +1336,7 @@ public sealed class Scanner
                     };
                     if (text == null || text.Length < 3)
                         continue;
-                    string name = MapiNames.GetValueOrDefault((int)id) ?? $"property 0x{id:X4}";
+                    string name = MapiNames.GetValueOrDefault(id) ?? $"property 0x{id:X4}";
                     if (id is 0x7D or 0x1000 or 0x1013)
                         ScanTextBlock(text, rec + " | " + name);
                     else

@@ -175,7 +175,7 @@ public static class SqlitePages
                 values.Add(v);
             }
             else if (t == 7 && n == 8) values.Add(BitConverter.Int64BitsToDouble(BinaryPrimitives.ReadInt64BigEndian(page.AsSpan(d))));
-            else if (t is 8 or 9) values.Add((long)(t - 8));
+            else if (t is 8 or 9) values.Add(t - 8);
             else if (t >= 13 && t % 2 == 1) values.Add(Encoding.UTF8.GetString(page, d, n));
             else if (t >= 12) values.Add(page.AsSpan(d, n).ToArray());
             else values.Add(DBNull.Value);

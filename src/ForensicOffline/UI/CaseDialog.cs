@@ -83,9 +83,9 @@ internal static class CaseDialog
         // margin of 6 adds to the box's bottom margin of 10 to separate the groups.
         foreach (var (label, box) in new[]
         {
-            ("Case number", (Control)number),
-            ("Examiner", (Control)examiner),
-            ("Description (evidence item, matter, client)", (Control)description),
+            ("Case number", number),
+            ("Examiner", examiner),
+            ("Description (evidence item, matter, client)", description),
         })
         {
             var caption = Theme.Text(label);

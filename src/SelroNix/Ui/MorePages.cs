@@ -149,7 +149,7 @@ internal sealed class UpdatesView : PageView
         _status.Message = _updates.Checking ? "Checking for updates…"
             : Updates.IsStoreInstall() ? "The Microsoft Store keeps this copy up to date."
             : Updates.IsTurnedOff() ? "Update checks are turned off on this PC by policy."
-            : release != null ? $"{(_updates.AppName)} {Updates.Display(release.ParsedVersion)} is available. {when}"
+            : release != null ? $"{_updates.AppName} {Updates.Display(release.ParsedVersion)} is available. {when}"
             : ok ? (last != null ? "You have the latest version. " + when : "Check for a newer version.")
             : "SelroNix couldn't be reached. " + when + " Check the internet connection and try again.";
         // This overrides the earlier Enabled line, so store installs and policy-disabled checks
