@@ -2,7 +2,7 @@
  * Turns text typed one identifier per line into a PersonQuery, shows each recognised term and each
  * rejected line with its reason, and passes the query to whoever handles FindRequested. The
  * evidence count and whether a run is in progress come from delegates supplied by the host, so the
- * page keeps no evidence of its own and reads both again on every refresh. Refresh_ runs on each
+ * page keeps no evidence of its own and reads both again on every refresh. RefreshPage runs on each
  * text change and each time the page becomes visible. It reparses the whole box and recomputes the
  * Find button state. Find parses again, asks before leaving out rejected lines, then raises the
  * event.
@@ -28,7 +28,7 @@ internal sealed class PersonPage : UserControl
     private readonly FluentButton _clear = Theme.Button("Clear");
     private readonly Label _status = Theme.Text("", true);
     /// <summary>
-    /// These delegates are read only inside Refresh_, so the "where" text and the Find button
+    /// These delegates are read only inside RefreshPage, so the "where" text and the Find button
     /// reflect the host's values as of the last text change or visibility change.
     /// </summary>
     private readonly Func<int> _evidenceCount;
@@ -69,9 +69,9 @@ internal sealed class PersonPage : UserControl
         Controls.Add(root);
         // The evidence list is edited on the Scan page, so coming back here re-reads the count and
         // the running flag.
-        VisibleChanged += (_, _) => { if (Visible) Refresh_(); };
+        VisibleChanged += (_, _) => { if (Visible) RefreshPage(); };
         // Fills the parsed list and the "where" text before the page is first shown.
-        Refresh_();
+        RefreshPage();
     }
 
     /// <summary>
@@ -98,7 +98,7 @@ internal sealed class PersonPage : UserControl
         _who.Dock = DockStyle.Fill;
         _who.BorderStyle = BorderStyle.None;
         // Every keystroke reparses the entire box and rebuilds the list from scratch.
-        _who.TextChanged += (_, _) => Refresh_();
+        _who.TextChanged += (_, _) => RefreshPage();
         FluentInput.DarkScrollBars(_who);
         _parsed.BackColor = Fluent.Card;
         _parsed.ForeColor = Fluent.TextPrimary;
@@ -147,7 +147,7 @@ internal sealed class PersonPage : UserControl
         return row;
     }
 
-    private void Refresh_()
+    private void RefreshPage()
     {
         // Recognised terms are listed first, then rejected lines in the danger colour with their
         // reason.

@@ -61,7 +61,7 @@ internal sealed class RulesPage : UserControl
         var save = Theme.Button("Save", Theme.Glyph(0xE70E), FluentButtonKind.Accent);
         var sample = Theme.Button("Load the example", Fluent.Glyph.Wizard);
         var import = Theme.Button("Import…", Theme.Glyph(0xE8E5));
-        var export = Theme.Button("Export…", Theme.Glyph(0xEDE1));
+        var export = Theme.Button("Export…", Theme.Icons.Export);
         var clear = Theme.Button("Clear all");
         save.Click += (_, _) => Save();
         // Both "Load the example" and "Clear all" ask first only when there are unsaved edits, and
@@ -167,11 +167,10 @@ internal sealed class RulesPage : UserControl
         layout.Controls.Add(editor);
         var card = Theme.Card(layout);
         // wrap the TextBox in the card so it sits on the card background
-        var wrapper = (Control)card;
-        wrapper.Height = height;
-        wrapper.Margin = new Padding(0, 0, 12, 12);
-        wrapper.Dock = DockStyle.Fill;
-        return wrapper;
+        card.Height = height;
+        card.Margin = new Padding(0, 0, 12, 12);
+        card.Dock = DockStyle.Fill;
+        return card;
     }
 
     private Control TryCard()
@@ -197,7 +196,7 @@ internal sealed class RulesPage : UserControl
         run.Margin = new Padding(0, 6, 0, 6);
         layout.Controls.Add(run);
         layout.Controls.Add(_tryResult);
-        var card = (Control)Theme.Card(layout);
+        var card = Theme.Card(layout);
         card.Height = 230;
         card.Margin = new Padding(0, 0, 0, 12);
         return card;
@@ -258,7 +257,7 @@ internal sealed class RulesPage : UserControl
         layout.Controls.Add(Theme.Heading("Your own patterns", 11.5f));
         layout.Controls.Add(Theme.Text("Each row is a regular expression to report, e.g. \\bAST-\\d{6}\\b for asset tags. Type in the empty last row to add one; select a row and press Delete to remove it.", true, 9.75f));
         layout.Controls.Add(_custom);
-        var card = (Control)Theme.Card(layout);
+        var card = Theme.Card(layout);
         card.Height = 260;
         return card;
     }
@@ -351,15 +350,15 @@ internal sealed class RulesPage : UserControl
             // number matches the row's position in the grid.
             row++;
             var regex = (r.Cells[4].Value as string ?? "").Trim();
-            var label = (r.Cells[0].Value as string ?? "").Trim();
+            var id = (r.Cells[0].Value as string ?? "").Trim();
             // A row with neither a regex nor an ID is skipped silently, even if its label,
             // category or severity cells are filled.
-            if (regex.Length == 0 && label.Length == 0) continue;
-            if (regex.Length == 0) { problems.Add($"Pattern row {row} ({label}) has no regular expression."); continue; }
-            if (!Compiles(regex, out var error)) { problems.Add($"Pattern row {row} ({(label.Length > 0 ? label : regex)}): {error}"); continue; }
+            if (regex.Length == 0 && id.Length == 0) continue;
+            if (regex.Length == 0) { problems.Add($"Pattern row {row} ({id}) has no regular expression."); continue; }
+            if (!Compiles(regex, out var error)) { problems.Add($"Pattern row {row} ({(id.Length > 0 ? id : regex)}): {error}"); continue; }
             rules.CustomPatterns.Add(new Core.Rules.CustomPattern
             {
-                Id = label.Length > 0 ? label.ToUpperInvariant().Replace(' ', '_') : $"CUSTOM_{row}",
+                Id = id.Length > 0 ? id.ToUpperInvariant().Replace(' ', '_') : $"CUSTOM_{row}",
                 Label = string.IsNullOrWhiteSpace(r.Cells[1].Value as string) ? "Custom pattern" : ((string)r.Cells[1].Value!).Trim(),
                 Category = r.Cells[2].Value as string ?? "PII",
                 Severity = (r.Cells[3].Value as string) switch { "High" => 3, "Low" => 1, _ => 2 },

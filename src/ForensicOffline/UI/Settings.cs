@@ -118,17 +118,17 @@ sealed class AppSettings
         var path = Path.Combine(AppFolders.Root, "compare.key");
         // The fixed entropy ties the protected bytes to this purpose; they unprotect only for the
         // same Windows user with the same entropy.
-        var scope = System.Text.Encoding.UTF8.GetBytes("ForensicOffline compare key v1");
+        var entropy = System.Text.Encoding.UTF8.GetBytes("ForensicOffline compare key v1");
         try
         {
             if (File.Exists(path))
-                return ProtectedData.Unprotect(File.ReadAllBytes(path), scope, DataProtectionScope.CurrentUser);
+                return ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser);
 
             // Created only when no file exists; the raw 32 bytes are returned, and only their
             // protected form is written.
             var key = RandomNumberGenerator.GetBytes(32);
             Directory.CreateDirectory(AppFolders.Root);
-            File.WriteAllBytes(path, ProtectedData.Protect(key, scope, DataProtectionScope.CurrentUser));
+            File.WriteAllBytes(path, ProtectedData.Protect(key, entropy, DataProtectionScope.CurrentUser));
             return key;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException)

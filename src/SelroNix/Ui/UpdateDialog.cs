@@ -25,7 +25,7 @@ internal sealed class UpdateDialog : System.Windows.Forms.Form
     private readonly FluentButton _update, _skip, _later;
 
     /// <param name="entitled">True while the licence is in date; then updates are free.</param>
-    public UpdateDialog(string appName, string slug, UpdateRelease release, bool entitled, string productUrl, string buyUrl, System.Drawing.Icon icon)
+    public UpdateDialog(string appName, string slug, UpdateRelease release, bool entitled, string notesUrl, string buyUrl, System.Drawing.Icon icon)
     {
         _release = release;
         _slug = slug;
@@ -81,7 +81,7 @@ internal sealed class UpdateDialog : System.Windows.Forms.Form
             LinkBehavior = System.Windows.Forms.LinkBehavior.HoverUnderline,
             Margin = new System.Windows.Forms.Padding(0, 0, 0, 12)
         };
-        notes.LinkClicked += (_, _) => Open(productUrl);
+        notes.LinkClicked += (_, _) => Open(notesUrl);
         panel.Controls.Add(notes, 0, 2);
 
         _progress = new System.Windows.Forms.ProgressBar

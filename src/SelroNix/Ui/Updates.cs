@@ -576,14 +576,14 @@ public static class Updates
             };
             // A declined elevation prompt surfaces as an exception from Process.Start to the
             // caller.
-            using var done = Process.Start(elevated)
+            using var process = Process.Start(elevated)
                 ?? throw new InvalidOperationException("The update couldn't start.");
             // Blocks the calling thread until the elevated copy has finished the swap and exited.
-            done.WaitForExit();
+            process.WaitForExit();
 
             /* The elevated swap failed too - say that, rather than
                re-reporting the first error. */
-            if (done.ExitCode != 0)
+            if (process.ExitCode != 0)
                 throw new InvalidOperationException(
                     "Windows didn't let the update replace the program file.");
         }
